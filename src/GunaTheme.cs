@@ -136,11 +136,11 @@ namespace FacturationDZ
         /// DropDownList limits the box to choosing listed items, so the user cannot type free text.
         /// Callers must fill Items for it to be usable.
         /// </summary>
-        public static Guna2ComboBox MakeComboBox(int w = 180, int h = 36)
+        public static Guna2ComboBox MakeComboBox(int width = 180, int h = 36)
         {
             return new Guna2ComboBox
             {
-                Width         = w, Height = h,
+                Width         = width, Height = h,
                 FillColor     = Card,
                 BorderColor   = Border,
                 BorderRadius  = RadiusSm,
@@ -175,11 +175,11 @@ namespace FacturationDZ
         /// The Short format follows the current culture's short date pattern, so the displayed
         /// layout depends on the machine's regional settings.
         /// </summary>
-        public static Guna2DateTimePicker MakeDatePicker(int w = 130, int h = 36)
+        public static Guna2DateTimePicker MakeDatePicker(int width = 130, int h = 36)
         {
             return new Guna2DateTimePicker
             {
-                Width       = w, Height = h,
+                Width       = width, Height = h,
                 FillColor   = Card,
                 BorderColor = Border,
                 BorderRadius = RadiusSm,

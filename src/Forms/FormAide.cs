@@ -7,7 +7,7 @@
  * be copied by hand. The form keeps no state beyond its controls.
  */
 using Guna.UI2.WinForms;
-using System.Diagnostics;
+using FacturationDZ.Services;
 
 namespace FacturationDZ.Forms
 {
@@ -229,15 +229,14 @@ namespace FacturationDZ.Forms
         private void OuvrirSiteWeb() => OuvrirUrl(SITE_WEB);
 
         /// <summary>
-        /// UseShellExecute = true lets Windows open the address with the default browser. With it
-        /// false, as .NET defaults, the URL would be treated as an executable name and fail. Any
-        /// exception is caught and reported without closing the window.
+        /// OuvertureExterne opens the address with the default browser. Any exception is caught and
+        /// reported without closing the window.
         /// </summary>
         private void OuvrirUrl(string url)
         {
             try
             {
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+                OuvertureExterne.Ouvrir(url);
             }
             catch (Exception ex)
             {

@@ -146,7 +146,11 @@ namespace FacturationDZ.Forms
 
         private void ActionSupprimer()
         {
-            MessageBox.Show("Fonctionnalité à implémenter selon vos besoins.", "Info");
+            int id = GetSelectedId();
+            if (id < 0) return;
+            // Deletion happens only after Yes; invoice lines keep their own copy of the article.
+            if (MessageBox.Show("Supprimer cet article ?", "Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            { _db.SupprimerArticle(id); Charger(txtRecherche.Text); }
         }
 
     }

@@ -387,9 +387,8 @@ namespace FacturationDZ.Forms
                 if (MessageBox.Show("Rapport PDF exporté avec succès.\n\nVoulez-vous l'ouvrir maintenant ?",
                     "Export réussi", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {
-                    // UseShellExecute must be true to open a document with its associated program,
-                    // because .NET leaves it false by default.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
+                    // Opens the document with its associated program.
+                    OuvertureExterne.Ouvrir(dlg.FileName);
                 }
             }
             catch (Exception ex)
@@ -485,7 +484,7 @@ namespace FacturationDZ.Forms
                 if (MessageBox.Show("Rapport Excel exporté avec succès.\n\nVoulez-vous l'ouvrir maintenant ?",
                     "Export réussi", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
+                    OuvertureExterne.Ouvrir(dlg.FileName);
                 }
             }
             catch (Exception ex)

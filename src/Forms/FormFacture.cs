@@ -313,13 +313,13 @@ public class FormFacture : Form
     }
 
     /// <summary>
-    /// UseShellExecute lets the operating system open the web address in the default browser.
+    /// OuvertureExterne opens the web address in the default browser.
     /// </summary>
     private void ActionSiteWeb()
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = "https://zentatix.example", UseShellExecute = true });
+            OuvertureExterne.Ouvrir("https://zentatix.example");
         }
         catch (Exception ex)
         {
@@ -553,7 +553,9 @@ public class FormFacture : Form
                 AutoSize = true,
                 TextAlign = ContentAlignment.MiddleRight,
                 Margin = new Padding(10, 9, 4, 0),
-                Cursor = Cursors.Hand
+                Cursor = Cursors.Hand,
+                // Under Mono the GDI text path never paints the "⏳" glyph, which left the label blank.
+                UseCompatibleTextRendering = true
             };
             _lblTrial.Click += (_, _) => ActionLicence();
             flowR.Controls.Add(_lblTrial);
@@ -619,7 +621,7 @@ public class FormFacture : Form
         AddNav("📋", "Toutes factures", () => { ShowListe(); LoadDgvFactures(); });
         AddNav("📄", "Devis", () => ShowDevis());
         AddSection("GESTION");
-        AddNav("👥", "Clients", () => { new FormClients(_db).ShowDialog(this); });
+        AddNav("👥", "Clients", () => { new FormClients(_db).ShowDialog(this); ReloadClients(); });
         AddNav("📦", "Articles", () => { new FormArticles(_db).ShowDialog(this); RechargerArticles(); });
         AddNav("🏷", "Taxes", () => { new FormTaxes(_db).ShowDialog(this); RechargerTaxes(); });
         AddNav("🏦", "Comptes bancaires", () => { new FormComptesBancaires(_db).ShowDialog(this); ReloadComptesBancaires(); });
@@ -893,7 +895,7 @@ public class FormFacture : Form
 
         // Read-only: the number always comes from the database through GenererNumeroFacture and is
         // never typed.
-        txtNumero = GunaTheme.MakeTextBox(p: "");
+        txtNumero = GunaTheme.MakeTextBox(placeholder: "");
         txtNumero.Width = 130;
         txtNumero.ReadOnly = true;
         txtNumero.FillColor = GunaTheme.InputBg;
@@ -904,8 +906,9 @@ public class FormFacture : Form
         // LireVersFacture, Valider and ActualiserNumero convert between index and enum directly.
         cboType.Items.AddRange(new object[] { "Facture", "Avoir client", "Pro Forma", "Devis" });
         cboType.SelectedIndex = 0;
-        // Also raised when code sets SelectedIndex to a different value. Each time, a number is
-        // generated for the new type and the credit-note origin selector is shown or hidden.
+        // Also raised when code sets SelectedIndex to a different value. The credit-note origin
+        // selector is shown or hidden each time, and a number is generated only when the type
+        // differs from the current document's.
         cboType.SelectedIndexChanged += (_, _) => { ActualiserNumero(); ActualiserVisibiliteFactureOrigine(); };
 
         dtpDate = GunaTheme.MakeDatePicker(width: 122);
@@ -916,7 +919,7 @@ public class FormFacture : Form
         // does not set _modifie.
         cboMode.SelectedIndexChanged += (_, _) => Recalc();
 
-        txtReference = GunaTheme.MakeTextBox(p: "BC / BL");
+        txtReference = GunaTheme.MakeTextBox(placeholder: "BC / BL");
         txtReference.Width = 144;
 
         flow.Controls.Add(FieldWrap("N° Facture", txtNumero));
@@ -1641,7 +1644,7 @@ public class FormFacture : Form
         FlowLayoutPanel flow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
 
         Label lblSearch = new Label { BackColor = Color.Transparent, Text = "🔍", Width = 26, TextAlign = ContentAlignment.MiddleCenter, Font = GunaTheme.F9 };
-        txtSearch = GunaTheme.MakeTextBox(p: "Rechercher...");
+        txtSearch = GunaTheme.MakeTextBox(placeholder: "Rechercher...");
         txtSearch.Width = 280;
         // Reloads on every keystroke, combining the search text with the selected status filter.
         txtSearch.TextChanged += (_, _) => LoadDgvFactures(txtSearch.Text);
@@ -1735,7 +1738,7 @@ public class FormFacture : Form
         btnConvertir.Click += (_, _) => ActionConvertirDevis();
 
         Label lblSearch = new Label { BackColor = Color.Transparent, Text = "  Rechercher :", Width = 90, TextAlign = ContentAlignment.MiddleRight, Margin = new Padding(20, 8, 0, 0) };
-        txtSearchDevis = GunaTheme.MakeTextBox(p: "N° devis, client...");
+        txtSearchDevis = GunaTheme.MakeTextBox(placeholder: "N° devis, client...");
         txtSearchDevis.Width = 220;
         txtSearchDevis.Margin = new Padding(4, 0, 0, 0);
         txtSearchDevis.TextChanged += (_, _) => LoadDgvDevis(txtSearchDevis.Text);
@@ -2074,7 +2077,7 @@ public class FormFacture : Form
             string path = Path.Combine(folder, _facture.Numero.Replace("/", "-") + ".pdf");
             File.WriteAllBytes(path, bytes);
             // Opens the file with the program the system associates with PDF files.
-            Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+            OuvertureExterne.Ouvrir(path);
         }
         catch (Exception ex) { MessageBox.Show("Erreur PDF :\n" + ex.Message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
@@ -2139,8 +2142,8 @@ public class FormFacture : Form
         txtNumero.Text = _facture.Numero;
         lblDocNum.Text = _facture.Numero;
         dtpDate.Value = _facture.Date;
-        // Changing the index runs the cboType handler, which refreshes the number and the origin
-        // selector.
+        // Changing the index runs the cboType handler, which refreshes the origin selector; the
+        // document keeps its number, since the index matches its own type.
         cboType.SelectedIndex = (int)_facture.Type;
         txtReference.Text = _facture.Reference ?? "";
         txtObservations.Text = _facture.Observations ?? "";
@@ -2317,8 +2320,9 @@ public class FormFacture : Form
     private void ActualiserNumero()
     {
         TypeFacture t = (TypeFacture)cboType.SelectedIndex;
-        // Every call asks the database for a new number for the chosen type and stores it on
-        // _facture together with the type.
+        // A document opened or converted keeps its number: only a change to another type asks
+        // the database for a new number, stored on _facture together with the type.
+        if (t == _facture.Type) return;
         _facture.Numero = _db.GenererNumeroFacture(t);
         txtNumero.Text = _facture.Numero;
         lblDocNum.Text = _facture.Numero;
@@ -2370,8 +2374,9 @@ public class FormFacture : Form
 
     private void DgvCellChanged(object? sender, DataGridViewCellEventArgs e)
     {
-        // Header row changes come with a negative row index and are ignored.
-        if (e.RowIndex < 0) return;
+        // Header row changes come with a negative row index and are ignored, and so is the
+        // computed TotalHT cell written below: Mono raises this event again for it, endlessly.
+        if (e.RowIndex < 0 || dgvLignes.Columns[e.ColumnIndex].Name == "TotalHT") return;
         _modifie = true;
         DataGridViewRow row = dgvLignes.Rows[e.RowIndex];
         decimal qte = PD(row.Cells["Quantite"].Value);
@@ -2631,4 +2636,20 @@ public class FormFacture : Form
         int x = Math.Max(20, card.ClientSize.Width - totalW - rightMargin);
         _totFrame.Left = x;
     }
+}
+
+/// <summary>
+/// Client proposé dans cboClient. Son texte, nom et NIF, est aussi celui par lequel ReloadClients
+/// retrouve la sélection.
+/// </summary>
+internal sealed record ClientItem(int Id, string? RaisonSociale, string? NIF)
+{
+    public override string ToString() =>
+        string.IsNullOrWhiteSpace(NIF) ? RaisonSociale ?? "" : $"{RaisonSociale}   ·   NIF : {NIF}";
+}
+
+/// <summary>Facture d'origine proposée pour un avoir : son numéro et son montant TTC.</summary>
+internal sealed record FactureOrigineItem(int Id, string Numero, decimal TotalTTC)
+{
+    public override string ToString() => $"{Numero}   ·   {TotalTTC:N2} DA TTC";
 }

@@ -100,7 +100,7 @@ namespace FacturationDZ.Forms
             btnOuvrir.Click += (s, e) => {
                 // Creates the folder first, so the shell can open a path that does not exist yet;
                 // an empty or invalid path throws and ends in the warning box below.
-                try { Directory.CreateDirectory(txtDossier.Text); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = txtDossier.Text, UseShellExecute = true }); }
+                try { Directory.CreateDirectory(txtDossier.Text); OuvertureExterne.Ouvrir(txtDossier.Text); }
                 catch (Exception ex2) { MessageBox.Show("Impossible d'ouvrir ce dossier :\n" + ex2.Message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             };
 

@@ -79,7 +79,7 @@ public class FormTaxes : Form
         dgv.Columns["Actif"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         dgv.Columns["EstDefaut"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
 
-        var taux = _db.ListerTaxes(toutAfficher: false);
+        var taux = _db.ListerTaxes(actifSeulement: false);
         // The "0.##" format drops trailing zeros, so 19.00 shows as "19 %" and 9.50 as "9.5 %",
         // using the current culture's decimal separator.
         foreach (var t in taux)
@@ -103,7 +103,7 @@ public class FormTaxes : Form
         int id = GetSelectedId(); if (id < 0) return;
         // The rate is fetched again with the same list call rather than rebuilt from the grid
         // cells. The edit form opens only if the Id is still found there.
-        var taux = _db.ListerTaxes(toutAfficher: false).Find(x => x.Id == id);
+        var taux = _db.ListerTaxes(actifSeulement: false).Find(x => x.Id == id);
         if (taux == null) return;
         var f = new FormEditTaxe(taux, _db);
         if (f.ShowDialog(this) == DialogResult.OK) Charger();

@@ -86,7 +86,9 @@ namespace FacturationDZ.Services
         {
             // Sel aléatoire (16 octets) puis hash SHA-256 salé : même un accès brut à la base
             // de données ne permet pas de retrouver le mot de passe en clair.
-            string saltB64 = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+            byte[] sel = new byte[16];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(sel);
+            string saltB64 = Convert.ToBase64String(sel);
             // A fresh salt is drawn on every call, so setting the same password twice stores a
             // different hash each time.
             _db.SetConfig(CFG_SALT, saltB64);

@@ -76,10 +76,10 @@ namespace FacturationDZ.Services
         {
             get
             {
-                // A stored value that is not a number, or is zero or negative, reads as 10, so the
-                // limit is always at least 1. For example, storing 0 through the setter reads back
-                // as 10.
-                if (!int.TryParse(_db.GetConfig("SauvegardeMaxFichiers", "10"), out int n) || n <= 0)
+                // A stored value that is not a number, or is negative, reads as 10. A stored 0
+                // reads back as 0, which means unlimited: NettoyerAnciennesSauvegardes then keeps
+                // every file.
+                if (!int.TryParse(_db.GetConfig("SauvegardeMaxFichiers", "10"), out int n) || n < 0)
                     return 10;
                 return n;
             }

@@ -685,6 +685,19 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
         }
 
         /// <summary>
+        /// Removes the article row only. Invoice lines keep their own copy of designation, unit,
+        /// price and rate, so saved documents are unchanged.
+        /// </summary>
+        public void SupprimerArticle(int id)
+        {
+            using var conn = new SQLiteConnection(_connectionString);
+            conn.Open();
+            using var cmd = new SQLiteCommand("DELETE FROM Articles WHERE Id=@id", conn);
+            cmd.Parameters.AddWithValue("@id", id);
+            cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
         /// Same search rules as ListerClients, applied to Designation and Code, with results sorted
         /// by Designation.
         /// </summary>

@@ -8,6 +8,8 @@
  */
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using Font = iTextSharp.text.Font;
+using Rectangle = iTextSharp.text.Rectangle;
 using FacturationDZ.Models;
 
 namespace FacturationDZ.Services
@@ -43,7 +45,7 @@ namespace FacturationDZ.Services
             _fontNormalBold = new Font(bfBold,  9f, Font.NORMAL, CouleurTexte);
             _fontSmall      = new Font(bf,      8f, Font.NORMAL, CouleurTexte);
             _fontSmallBold  = new Font(bfBold,  8f, Font.NORMAL, CouleurTexte);
-            _fontWhiteBold  = new Font(bfBold,  9f, Font.NORMAL, BaseColor.WHITE);
+            _fontWhiteBold  = new Font(bfBold,  9f, Font.NORMAL, BaseColor.White);
             _fontDangerBold = new Font(bfBold,  8f, Font.NORMAL, CouleurDanger);
         }
 
@@ -127,7 +129,7 @@ namespace FacturationDZ.Services
             // equal delays. The caller's list order is not used.
             foreach (var l in lignes.OrderByDescending(l => l.JoursRetard).ThenBy(l => l.Date))
             {
-                var fondLigne = fond ? CouleurSecondaire : BaseColor.WHITE;
+                var fondLigne = fond ? CouleurSecondaire : BaseColor.White;
                 fond = !fond;
 
                 tblData.AddCell(CelluleDonnees(l.FactureNumero,                        _fontSmall, 0, fondLigne));

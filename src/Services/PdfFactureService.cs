@@ -10,6 +10,8 @@
 #nullable disable
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using Font = iTextSharp.text.Font;
+using Rectangle = iTextSharp.text.Rectangle;
 using FacturationDZ.Models;
 
 namespace FacturationDZ.Services
@@ -71,7 +73,7 @@ namespace FacturationDZ.Services
             _fontNormalBold  = new Font(baseFontBold,  9f,  Font.NORMAL, CouleurTexte);
             _fontSmall       = new Font(baseFont,      7f,  Font.NORMAL, CouleurGris);
             _fontSmallBold   = new Font(baseFontBold,  7f,  Font.NORMAL, CouleurTexte);
-            _fontWhiteBold   = new Font(baseFontBold,  9f,  Font.NORMAL, BaseColor.WHITE);
+            _fontWhiteBold   = new Font(baseFontBold,  9f,  Font.NORMAL, BaseColor.White);
         }
 
         // ─────────────────────────────────────────────────────
@@ -95,22 +97,22 @@ namespace FacturationDZ.Services
             doc.Open();
             // Blocks are added in reading order and flow onto new pages as needed.
             doc.Add(BuildEnTete(facture));
-            doc.Add(Chunk.NEWLINE);
+            doc.Add(Chunk.Newline);
             doc.Add(BuildBlocParties(facture));
-            doc.Add(Chunk.NEWLINE);
+            doc.Add(Chunk.Newline);
             doc.Add(BuildTableauLignes(facture));
-            doc.Add(Chunk.NEWLINE);
+            doc.Add(Chunk.Newline);
             doc.Add(BuildBlocTotaux(facture));
-            doc.Add(Chunk.NEWLINE);
+            doc.Add(Chunk.Newline);
             doc.Add(BuildMontantLettres(facture));
             // The observations block and its spacer are skipped when Observations is null, empty
             // or whitespace.
             if (!string.IsNullOrWhiteSpace(facture.Observations))
             {
-                doc.Add(Chunk.NEWLINE);
+                doc.Add(Chunk.Newline);
                 doc.Add(BuildObservations(facture));
             }
-            doc.Add(Chunk.NEWLINE);
+            doc.Add(Chunk.Newline);
             doc.Add(BuildSignature());
             doc.Close();
             return ms.ToArray();
@@ -298,7 +300,7 @@ namespace FacturationDZ.Services
             int i = 1;
             foreach (var ligne in facture.Lignes)
             {
-                var bgColor = i % 2 == 0 ? CouleurSecondaire : BaseColor.WHITE;
+                var bgColor = i % 2 == 0 ? CouleurSecondaire : BaseColor.White;
                 table.AddCell(DataCell(i.ToString(),              Element.ALIGN_CENTER, bgColor));
                 table.AddCell(DataCell(ligne.Designation,          Element.ALIGN_LEFT,   bgColor));
                 table.AddCell(DataCell(ligne.Unite,                Element.ALIGN_CENTER, bgColor));
@@ -334,14 +336,14 @@ namespace FacturationDZ.Services
             tvaTable.AddCell(HeaderCell("Base HT"));
             tvaTable.AddCell(HeaderCell("Montant TVA"));
 
-            // One row per VentilationTVA entry: the key is the rate, and the value carries baseHT
-            // and montantTVA. A zero key prints Exonéré.
+            // One row per VentilationTVA entry: the key is the rate, and the value carries BaseHT
+            // and TVA. A zero key prints Exonéré.
             foreach (var kv in facture.VentilationTVA)
             {
                 var taux = kv.Key == 0m ? "Exonéré" : kv.Key.ToString("0.##") + " %";
-                tvaTable.AddCell(DataCell(taux, Element.ALIGN_CENTER, BaseColor.WHITE));
-                tvaTable.AddCell(DataCell(kv.Value.baseHT.ToString("N2"),   Element.ALIGN_RIGHT, BaseColor.WHITE));
-                tvaTable.AddCell(DataCell(kv.Value.montantTVA.ToString("N2"), Element.ALIGN_RIGHT, BaseColor.WHITE));
+                tvaTable.AddCell(DataCell(taux, Element.ALIGN_CENTER, BaseColor.White));
+                tvaTable.AddCell(DataCell(kv.Value.BaseHT.ToString("N2"),   Element.ALIGN_RIGHT, BaseColor.White));
+                tvaTable.AddCell(DataCell(kv.Value.TVA.ToString("N2"), Element.ALIGN_RIGHT, BaseColor.White));
             }
 
             // PaddingRight keeps a gap between the breakdown and the totals column.
@@ -359,7 +361,7 @@ namespace FacturationDZ.Services
             {
                 var f  = grand ? _fontWhiteBold : _fontNormal;
                 var f2 = grand ? _fontWhiteBold : _fontNormalBold;
-                var bg = grand ? CouleurPrimaire : BaseColor.WHITE;
+                var bg = grand ? CouleurPrimaire : BaseColor.White;
 
                 var c1 = new PdfPCell(new Phrase(label, f))
                     { BackgroundColor = bg, Border = Rectangle.BOX, BorderColor = new BaseColor(203,213,225), Padding = 4f };
@@ -471,7 +473,7 @@ namespace FacturationDZ.Services
             {
                 BackgroundColor     = CouleurPrimaire,
                 Border              = Rectangle.BOX,
-                BorderColor         = BaseColor.WHITE,
+                BorderColor         = BaseColor.White,
                 Padding             = 5f,
                 HorizontalAlignment = Element.ALIGN_CENTER
             };
