@@ -27,7 +27,7 @@ namespace FacturationDZ.Forms
         private void BuildUI()
         {
             Text = "Connexion — DigiFact";
-            Size = new Size(460, 400);
+            Size = new Size(460, 350);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false;
