@@ -1,0 +1,234 @@
+/*
+ * Saisie des documents par la fenêtre principale (FormFacture), comme l'utilisateur : numérotation,
+ * totaux avec timbre, validation et déverrouillage, avoir sur facture d'origine, listes des
+ * factures et des devis, conversion d'un devis, tableau de bord ; et le PDF d'un document.
+ */
+using System.Text;
+using FacturationDZ.Forms;
+using FacturationDZ.Models;
+using FacturationDZ.Services;
+using iTextSharp.text.pdf;
+
+namespace FacturationDZ.Tests;
+
+public class FactureTests
+{
+    private static readonly int Annee = DateTime.Today.Year;
+
+    /// <summary>La fenêtre principale, affichée comme au démarrage.</summary>
+    private static FormFacture Fenetre(DatabaseService db)
+    {
+        var f = new FormFacture(db, new Entreprise { RaisonSociale = "TEST SARL" }, new LicenseService(db));
+        f.Show();
+        return f;
+    }
+
+    private static void ChoisirClient(FormFacture f, Client c)
+    {
+        var cbo = Outils.Champ<ComboBox>(f, "cboClient");
+        cbo.SelectedItem = cbo.Items.Cast<object>().First(i => i.ToString()!.StartsWith(c.RaisonSociale));
+    }
+
+    private static Facture Courante(FormFacture f) => Outils.Champ<Facture>(f, "_facture");
+
+    [Fact]
+    public void SaisieFacture_NumeroteCalculeLeTimbreEnregistreValideEtDeverrouille()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA", "000111222333444");
+        using var f = Fenetre(db);
+        Assert.Equal($"FAC-{Annee}-0001", Courante(f).Numero);
+
+        // La liste des clients montre le nom et le NIF.
+        Assert.Contains(Outils.Champ<ComboBox>(f, "cboClient").Items.Cast<object>(), i => i.ToString()!.Contains("000111222333444"));
+        ChoisirClient(f, client);
+        Outils.Champ<ComboBox>(f, "cboMode").Text = "Espèces";
+        var lignes = Outils.Champ<DataGridView>(f, "dgvLignes");
+        lignes.Rows.Add("Prestation", "U", "2", "50000", "0", "19% - Normal");
+        lignes.Rows.Add("Fourniture", "U", "1", "10000", "0", "9% - Réduit");
+        Assert.Equal((131000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalTTC").Text);
+
+        Outils.Appeler(f, "ActionSauvegarder");
+        var enregistree = db.GetFactureById(Courante(f).Id)!;
+        Assert.Equal($"FAC-{Annee}-0001", enregistree.Numero);
+        Assert.Equal(1100m, enregistree.MontantTimbre);
+        Assert.Equal(131000m, enregistree.TotalTTC);
+
+        var textes = Outils.Repondre(() => Outils.Appeler(f, "ActionValider"));
+        Assert.Contains("Facture validée.", textes);
+        Assert.Equal(StatutFacture.Validee, db.GetFactureById(enregistree.Id)!.Statut);
+        Assert.True(lignes.ReadOnly);
+
+        Outils.Repondre(() => Outils.Appeler(f, "ActionModifier"), _ => "Yes");
+        Assert.Equal(StatutFacture.Brouillon, db.GetFactureById(enregistree.Id)!.Statut);
+        Assert.False(lignes.ReadOnly);
+
+        // Le type choisi donne un numéro de ce type ; le suivant de la série Facture est 0002.
+        Outils.Appeler(f, "ActionNouvelle");
+        Outils.Champ<ComboBox>(f, "cboType").SelectedIndex = (int)TypeFacture.ProForma;
+        Assert.Equal($"PRO-{Annee}-0001", Courante(f).Numero);
+        Outils.Champ<ComboBox>(f, "cboType").SelectedIndex = (int)TypeFacture.Facture;
+        Assert.Equal($"FAC-{Annee}-0002", Courante(f).Numero);
+    }
+
+    [Fact]
+    public void Saisie_RefuseSansClientSansLigneEtAvoirSansOrigine()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA");
+        using var f = Fenetre(db);
+        var textes = Outils.Repondre(() => Outils.Appeler(f, "ActionSauvegarder"));
+        ChoisirClient(f, client);
+        textes.AddRange(Outils.Repondre(() => Outils.Appeler(f, "ActionSauvegarder")));
+        Outils.Champ<ComboBox>(f, "cboType").SelectedIndex = (int)TypeFacture.AvoirClient;
+        Outils.Champ<DataGridView>(f, "dgvLignes").Rows.Add("Remise", "U", "1", "100", "0", "19% - Normal");
+        textes.AddRange(Outils.Repondre(() => Outils.Appeler(f, "ActionSauvegarder")));
+
+        Assert.Equal(new[] { "Sélectionnez un client.", "Ajoutez au moins une ligne." }, textes.Take(2));
+        Assert.StartsWith("Sélectionnez la facture d'origine", textes[2]);
+        Assert.Empty(db.ListerFactures());
+    }
+
+    [Fact]
+    public void Avoir_ChoisitSaFactureDOrigine_EtSeDeduitDeLaCreance()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA");
+        var origine = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, lignes: (100000m, 19m));
+        using var f = Fenetre(db);
+        Outils.Champ<ComboBox>(f, "cboType").SelectedIndex = (int)TypeFacture.AvoirClient;
+        ChoisirClient(f, client);
+        Assert.Equal($"AVO-{Annee}-0001", Courante(f).Numero);
+
+        var cboOrigine = Outils.Champ<ComboBox>(f, "cboFactureOrigine");
+        var item = Assert.Single(cboOrigine.Items.Cast<object>());
+        Assert.Contains(origine.Numero, item.ToString());
+        Assert.Contains((119000m).ToString("N2"), item.ToString());
+        cboOrigine.SelectedIndex = 0;
+        Outils.Champ<DataGridView>(f, "dgvLignes").Rows.Add("Remise", "U", "1", "10000", "0", "19% - Normal");
+        Outils.Appeler(f, "ActionSauvegarder");
+
+        var avoir = db.GetFactureById(Courante(f).Id)!;
+        Assert.Equal(origine.Id, avoir.FactureOrigineId);
+        var creance = Assert.Single(db.ListerCreances());
+        Assert.Equal(11900m, creance.TotalAvoir);
+        Assert.Equal(107100m, creance.Solde);
+    }
+
+    [Fact]
+    public void Pdf_PorteLesPartiesLesLignesLaVentilationTvaEtLeMontantEnLettres()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA", "000111222333444");
+        var facture = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, "Espèces", (100000m, 19m), (10000m, 9m));
+        facture.CompteBancaire = new CompteBancaire { Banque = "BNA", RIB = "00100200300400500600" };
+        var pdf = new PdfFactureService(new Entreprise { RaisonSociale = "TEST SARL", NIF = "099" }).GenererPdf(facture);
+
+        string texte = TextePdf(pdf);
+        foreach (var attendu in new[] { "FACTURE", facture.Numero, "TEST SARL", "SARL ALPHA", "000111222333444",
+                     "19 %", "9 %", (19000m).ToString("N2"), (900m).ToString("N2"), "Timbre fiscal", (1100m).ToString("N2"),
+                     "TOTAL TTC", (131000m).ToString("N2"), MontantEnLettres.Convertir(131000m), "RIB : 00100200300400500600" })
+            Assert.Contains(attendu, texte);
+    }
+
+    /// <summary>Texte des flux de contenu de toutes les pages (chaînes littérales, CP1252).</summary>
+    internal static string TextePdf(byte[] pdf)
+    {
+        var lecteur = new PdfReader(pdf);
+        var sb = new StringBuilder();
+        for (int p = 1; p <= lecteur.NumberOfPages; p++)
+            sb.Append(Encoding.GetEncoding(1252).GetString(lecteur.GetPageContent(p)));
+        return sb.ToString();
+    }
+
+    [Fact]
+    public void ListeDesFactures_FiltreParNumeroEtStatut_EtOuvreLaFactureSansLaRenumeroter()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA");
+        Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, lignes: (100m, 19m));
+        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: (200m, 19m));
+        using var f = Fenetre(db);
+        Outils.Appeler(f, "ShowListe");
+        var grille = Outils.Champ<DataGridView>(f, "dgvFactures");
+        Assert.Equal(2, grille.Rows.Count);
+
+        Outils.Champ<ComboBox>(f, "cboStatut").Text = "Brouillon";
+        Assert.Equal(brouillon.Numero, Assert.Single(grille.Rows.Cast<DataGridViewRow>()).Cells["Numero"].Value);
+        Outils.Champ<ComboBox>(f, "cboStatut").Text = "Tous statuts";
+        Outils.Champ<TextBox>(f, "txtSearch").Text = "0001";
+        Assert.Single(grille.Rows.Cast<DataGridViewRow>());
+
+        Outils.Champ<TextBox>(f, "txtSearch").Text = "";
+        grille.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Numero"].Value == brouillon.Numero).Selected = true;
+        Outils.Appeler(f, "OuvrirDepuisListe");
+        Assert.Equal(brouillon.Numero, Courante(f).Numero);
+        Assert.Equal(brouillon.Numero, Outils.Champ<TextBox>(f, "txtNumero").Text);
+        Assert.True(Outils.Champ<Panel>(f, "pnlSaisie").Visible);
+    }
+
+    [Fact]
+    public void Devis_GardeSonNumeroALOuverture_EtSeConvertitEnFactureLiee()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA");
+        using var f = Fenetre(db);
+        Outils.Appeler(f, "ActionNouveauDevis");
+        ChoisirClient(f, client);
+        Outils.Champ<DataGridView>(f, "dgvLignes").Rows.Add("Audit", "U", "1", "30000", "0", "19% - Normal");
+        Outils.Appeler(f, "ActionSauvegarder");
+        var devis = Courante(f);
+        Assert.Equal($"DEV-{Annee}-0001", devis.Numero);
+
+        // Une facture à l'écran, puis le devis rouvert depuis la liste : il garde son numéro.
+        Outils.Appeler(f, "ActionNouvelle");
+        Outils.Appeler(f, "ShowDevis");
+        var grille = Outils.Champ<DataGridView>(f, "dgvDevis");
+        grille.Rows[0].Selected = true;
+        Outils.Appeler(f, "OuvrirDevis");
+        Assert.Equal($"DEV-{Annee}-0001", Courante(f).Numero);
+
+        // Conversion, le devis étant à l'écran : le message et la saisie portent le même numéro.
+        grille.Rows[0].Selected = true;
+        var textes = Outils.Repondre(() => Outils.Appeler(f, "ActionConvertirDevis"));
+        var facture = db.ListerFactures().Single(x => x.Type == TypeFacture.Facture);
+        Assert.Equal($"FAC-{Annee}-0001", facture.Numero);
+        Assert.StartsWith($"Facture {facture.Numero} créée", Assert.Single(textes));
+        Assert.Equal(facture.Numero, Courante(f).Numero);
+        Assert.Equal(devis.Id, facture.DevisSourceId);
+        Assert.Equal(35700m, facture.TotalTTC);
+        Assert.Equal(StatutFacture.Validee, db.GetFactureById(devis.Id)!.Statut);
+        Outils.Appeler(f, "ShowDevis");
+        Assert.Equal("Converti", grille.Rows[0].Cells["Statut"].Value);
+        Assert.Equal("→ " + facture.Numero, grille.Rows[0].Cells["FactureLiee"].Value);
+    }
+
+    [Fact]
+    public void TableauDeBord_AfficheLesChiffresEtOuvreUneFactureRecente()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA");
+        var facture = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, lignes: (100000m, 19m));
+        var avoir = Outils.Document(db, client, TypeFacture.AvoirClient, StatutFacture.Validee, lignes: (10000m, 19m));
+        avoir.FactureOrigineId = facture.Id;
+        db.SauvegarderFacture(avoir);
+        Outils.Document(db, client, TypeFacture.Devis, StatutFacture.Brouillon, lignes: (500m, 19m));
+        db.AjouterReglement(new Reglement { Facture = facture, Montant = 20000m, Mode = ModeReglement.Especes });
+        db.AjouterReglement(new Reglement { Facture = facture, Montant = 50000m, Mode = ModeReglement.Cheque, Banque = "BNA" });
+
+        using var f = Fenetre(db);
+        Assert.Equal((107100m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblDashCaMois").Text);
+        Assert.Equal((37100m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblDashImpaye").Text);
+        Assert.Equal("1", Outils.Champ<Label>(f, "lblDashNbFactMois").Text);
+        Assert.Equal("1", Outils.Champ<Label>(f, "lblDashDevis").Text);
+        Assert.Equal((20000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblDashEspeces").Text);
+        var banques = Outils.Champ<DataGridView>(f, "dgvDashBanques");
+        Assert.Equal("BNA", banques.Rows[0].Cells["Banque"].Value);
+
+        var recentes = Outils.Champ<DataGridView>(f, "dgvDashRecentes");
+        recentes.Rows[0].Selected = true;
+        Outils.Appeler(f, "OuvrirFactureDepuisDashboard");
+        Assert.Equal(facture.Numero, Courante(f).Numero);
+        Assert.True(Outils.Champ<Panel>(f, "pnlSaisie").Visible);
+    }
+}
