@@ -47,6 +47,11 @@ public class FactureTests
         lignes.Rows.Add("Prestation", "U", "2", "50000", "0", "19% - Normal");
         lignes.Rows.Add("Fourniture", "U", "1", "10000", "0", "9% - Réduit");
         Assert.Equal((131000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalTTC").Text);
+        // Une cellule modifiée recalcule le total de la ligne et du document.
+        lignes.Rows[1].Cells["Quantite"].Value = "2";
+        Assert.Equal((20000m).ToString("N2"), lignes.Rows[1].Cells["TotalHT"].Value);
+        Assert.Equal((142000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalTTC").Text);
+        lignes.Rows[1].Cells["Quantite"].Value = "1";
 
         Outils.Appeler(f, "ActionSauvegarder");
         var enregistree = db.GetFactureById(Courante(f).Id)!;
@@ -69,6 +74,22 @@ public class FactureTests
         Assert.Equal($"PRO-{Annee}-0001", Courante(f).Numero);
         Outils.Champ<ComboBox>(f, "cboType").SelectedIndex = (int)TypeFacture.Facture;
         Assert.Equal($"FAC-{Annee}-0002", Courante(f).Numero);
+    }
+
+    [Fact]
+    public void ClientCreeDepuisLaBarreLaterale_PeutEtreChoisiALaSaisie()
+    {
+        var db = Outils.NouvelleBase();
+        using var f = Fenetre(db);
+        var bouton = Controles.Tous<Guna.UI2.WinForms.Guna2Button>(f).Single(b => b.Text.EndsWith("Clients") && b.Parent is not FlowLayoutPanel);
+        Outils.Repondre(bouton.PerformClick, autre: d =>
+        {
+            if (d is FormClients) { Outils.Appeler(d, "ActionAjouter"); d.Close(); return; }
+            var champs = Controles.Tous<TextBox>(d);
+            champs[1].Text = "SARL GAMMA";
+            Controles.Bouton(d, "Enregistrer").PerformClick();
+        });
+        Assert.Contains(Outils.Champ<ComboBox>(f, "cboClient").Items.Cast<object>(), i => i.ToString() == "SARL GAMMA");
     }
 
     [Fact]

@@ -123,6 +123,13 @@ public class SecuriteTests
         var textes = Outils.Repondre(() => Outils.Appeler(f, "ActionAPropos"));
         Assert.Contains("Version : 2.0.0", Assert.Single(textes));
 
+        // L'étiquette d'essai de la barre du haut ouvre la fenêtre de licence.
+        var essai = Outils.Champ<Label>(f, "_lblTrial");
+        Assert.Equal("⏳ Version d'essai — 7 jours restants", essai.Text);
+        Form? licence = null;
+        Outils.Repondre(() => Outils.Appeler(essai, "OnClick", EventArgs.Empty), autre: d => { licence = d; d.Close(); });
+        Assert.IsType<FormLicense>(licence);
+
         // « No » garde la fenêtre ouverte, « Yes » la ferme.
         textes = Outils.Repondre(f.Close, _ => "No");
         Assert.Equal(new[] { "Êtes-vous sûr de vouloir quitter DigiFact ?" }, textes);
