@@ -77,10 +77,12 @@ public class FactureTests
     }
 
     [Fact]
-    public void ClientCreeDepuisLaBarreLaterale_PeutEtreChoisiALaSaisie()
+    public void ClientCreeDepuisLaBarreLaterale_PeutEtreChoisi_EtLeChoixEnCoursReste()
     {
         var db = Outils.NouvelleBase();
+        var alpha = Outils.Client(db, "SARL ALPHA", "111");
         using var f = Fenetre(db);
+        ChoisirClient(f, alpha);
         var bouton = Controles.Tous<Guna.UI2.WinForms.Guna2Button>(f).Single(b => b.Text.EndsWith("Clients") && b.Parent is not FlowLayoutPanel);
         Outils.Repondre(bouton.PerformClick, autre: d =>
         {
@@ -89,7 +91,10 @@ public class FactureTests
             champs[1].Text = "SARL GAMMA";
             Controles.Bouton(d, "Enregistrer").PerformClick();
         });
-        Assert.Contains(Outils.Champ<ComboBox>(f, "cboClient").Items.Cast<object>(), i => i.ToString() == "SARL GAMMA");
+        var liste = Outils.Champ<ComboBox>(f, "cboClient");
+        Assert.Contains(liste.Items.Cast<object>(), i => i.ToString() == "SARL GAMMA");
+        // Le client choisi avant reste choisi après le rechargement.
+        Assert.Equal("SARL ALPHA   ·   NIF : 111", liste.SelectedItem?.ToString());
     }
 
     [Fact]
