@@ -2429,8 +2429,9 @@ public class FormFacture : Form
         if (string.IsNullOrWhiteSpace(row.Cells["Unite"].Value?.ToString()))
             row.Cells["Unite"].Value = found.Unite ?? "U";
 
+        // Written without group separators, which PD could not read back (2 500,00 gave 0).
         if (PD(row.Cells["PrixHT"].Value) == 0)
-            row.Cells["PrixHT"].Value = found.PrixUnitaireHT.ToString("N2");
+            row.Cells["PrixHT"].Value = found.PrixUnitaireHT.ToString("0.00");
 
         row.Cells["TVA"].Value = TaxeLabelFromTaux(found.TauxTVA);
 
@@ -2484,13 +2485,16 @@ public class FormFacture : Form
             // The article is found in the same cached list the grid was filled from, by the hidden
             // Id column.
             Article art = articles.First(a => a.Id == id);
+            // A cell still in edit mode would write its editor's text back over the values set
+            // here once the edit ends (seen under Mono), so the edit is closed first.
+            dgvLignes.EndEdit();
             int rowIdx = dgvLignes.CurrentRow.Index;
             DataGridViewRow row = dgvLignes.Rows[rowIdx];
             row.Cells["Designation"].Value = art.Designation;
             // Inserting replaces designation, unit, price and VAT. The quantity becomes 1 only
             // when it was empty or zero.
             row.Cells["Unite"].Value = art.Unite ?? "U";
-            row.Cells["PrixHT"].Value = art.PrixUnitaireHT.ToString("N2");
+            row.Cells["PrixHT"].Value = art.PrixUnitaireHT.ToString("0.00");
             row.Cells["TVA"].Value = TaxeLabelFromTaux(art.TauxTVA);
             if (PD(row.Cells["Quantite"].Value) == 0)
                 row.Cells["Quantite"].Value = "1";

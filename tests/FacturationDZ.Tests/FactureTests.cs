@@ -98,6 +98,48 @@ public class FactureTests
     }
 
     [Fact]
+    public void Lignes_ArticleChoisiAutocompletionSuppressionEtSauvegardeAutomatique()
+    {
+        var db = Outils.NouvelleBase();
+        var client = Outils.Client(db, "SARL ALPHA");
+        db.AjouterArticle(new Article { Code = "A01", Designation = "Cartouche", Unite = "Boîte", PrixUnitaireHT = 2500m, TauxTVA = 9m });
+        db.AjouterArticle(new Article { Code = "A02", Designation = "Papier A4", Unite = "Rame", PrixUnitaireHT = 600m, TauxTVA = 19m });
+        using var f = new FormFacture(db, new Entreprise(), new LicenseService(db));
+        f.Show();
+        Outils.Appeler(f, "ShowSaisie");
+        ChoisirClient(f, client);
+        var lignes = Outils.Champ<DataGridView>(f, "dgvLignes");
+
+        // « Choisir article » : la ligne prend la désignation, l'unité, le prix et le taux.
+        Outils.Repondre(() => Controles.Bouton(f, "Choisir article").PerformClick(), autre: d =>
+        {
+            var choix = Controles.Tous<DataGridView>(d).Single();
+            choix.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Des"].Value == "Cartouche").Selected = true;
+            Controles.Bouton(d, "Insérer").PerformClick();
+        });
+        Assert.Equal(("Cartouche", "Boîte", "9% - Réduit"), ((string)lignes.Rows[0].Cells["Designation"].Value, (string)lignes.Rows[0].Cells["Unite"].Value, (string)lignes.Rows[0].Cells["TVA"].Value));
+
+        // Désignation saisie à l'identique d'un article : prix et taux complétés en quittant la cellule.
+        Controles.Bouton(f, "Créer une ligne").PerformClick();
+        lignes.EndEdit();
+        lignes.Rows[1].Cells["Designation"].Value = "Papier A4";
+        using (var saisie = new TextBox { Text = "papier a4" })
+            Outils.Appeler(f, "DesignationTextBox_Leave", saisie, EventArgs.Empty);
+        Assert.Equal((600m).ToString("0.00"), lignes.Rows[1].Cells["PrixHT"].Value);
+        Assert.Equal("19% - Normal", lignes.Rows[1].Cells["TVA"].Value);
+
+        // Une modification dans la grille est enregistrée d'elle-même.
+        lignes.Rows[1].Cells["Quantite"].Value = "2";
+        Outils.Appeler(f, "SauvegarderSiPossible");
+        var enregistree = db.GetFactureById(Courante(f).Id)!;
+        Assert.Equal(2500m + 1200m, enregistree.TotalHT);
+
+        // Le bouton 🗑 d'une ligne la retire.
+        Outils.Appeler(lignes, "OnCellClick", new DataGridViewCellEventArgs(lignes.Columns["Supprimer"].Index, 0));
+        Assert.Equal("Papier A4", Assert.Single(lignes.Rows.Cast<DataGridViewRow>()).Cells["Designation"].Value);
+    }
+
+    [Fact]
     public void Saisie_RefuseSansClientSansLigneEtAvoirSansOrigine()
     {
         var db = Outils.NouvelleBase();
@@ -250,6 +292,11 @@ public class FactureTests
         Assert.Equal((20000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblDashEspeces").Text);
         var banques = Outils.Champ<DataGridView>(f, "dgvDashBanques");
         Assert.Equal("BNA", banques.Rows[0].Cells["Banque"].Value);
+
+        // La carte « Impayés » ouvre les créances.
+        Form? ouverte = null;
+        Outils.Repondre(() => Outils.Appeler(Outils.Champ<Label>(f, "lblDashImpaye").Parent!, "OnClick", EventArgs.Empty), autre: d => { ouverte = d; d.Close(); });
+        Assert.IsType<FormCreances>(ouverte);
 
         var recentes = Outils.Champ<DataGridView>(f, "dgvDashRecentes");
         recentes.Rows[0].Selected = true;
