@@ -1079,8 +1079,13 @@ public class FormFacture : Form
         dgvLignes.CellEndEdit += (_, _) => SauvegarderSiPossible();
         dgvLignes.Leave += (_, _) => SauvegarderSiPossible();
         // MouseLeave fires each time the pointer leaves the grid, so save attempts are frequent;
-        // the guards in SauvegarderSiPossible make most of them return without saving.
-        dgvLignes.MouseLeave += (_, _) => SauvegarderSiPossible();
+        // the guards in SauvegarderSiPossible make most of them return without saving. Mono also
+        // reports the editing box opening under the pointer as a leave: that one is ignored, so
+        // the edit under way is not ended after its first keystroke.
+        dgvLignes.MouseLeave += (_, _) =>
+        {
+            if (!dgvLignes.ClientRectangle.Contains(dgvLignes.PointToClient(Cursor.Position))) SauvegarderSiPossible();
+        };
 
         // ── Clic cellule : bouton Supprimer OU saisie directe ──
         dgvLignes.CellClick += (_, e) =>
@@ -2187,6 +2192,9 @@ public class FormFacture : Form
             // combo labels.
             dgvLignes.Rows.Add(l.Designation, l.Unite, l.Quantite, l.PrixUnitaireHT, l.RemisePct, tvaLabel, l.MontantNetHT.ToString("N2"));
         }
+        // The first row added can start an edit (EditOnEnter) before its values are set; the
+        // editing box is refilled from the cell so that ending the edit does not blank it.
+        dgvLignes.RefreshEdit();
         Recalc();
         RefreshStatut();
         // Cleared after the grid has been filled, so that loading itself does not count as a user

@@ -229,7 +229,7 @@ namespace FacturationDZ.Forms
             var txtMontant = GunaTheme.MakeTextBox(220, 36, "");
             // With nothing left to pay, the prefilled 0,00 fails the amount check on save until
             // the user types a positive value.
-            txtMontant.Text = resteAPayer > 0 ? resteAPayer.ToString("N2") : "0,00";
+            txtMontant.Text = resteAPayer > 0 ? resteAPayer.ToString("0.00") : "0,00";
             txtMontant.Margin = new Padding(0, 4, 0, 4);
             layout.Controls.Add(txtMontant);
 

@@ -993,9 +993,10 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
             while (r.Read())
             {
                 var f = LireFactureBase(r);
-                // Only the client's Id, name and NIF are filled and no lines are loaded, so these
-                // objects are lighter than those from ListerFactures; code needing lines or full
-                // client data must reload through GetFactureById.
+                // Only the client's Id, name and NIF are filled; the lines are loaded as in
+                // ListerFactures, so the list shows each devis's amounts. Code needing full client
+                // data must reload through GetFactureById.
+                f.Lignes = GetLignesFacture(f.Id, conn);
                 if (r["CliId"] != DBNull.Value)
                 {
                     f.Client = new Client

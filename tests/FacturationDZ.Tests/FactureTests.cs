@@ -119,6 +119,19 @@ public class FactureTests
         });
         Assert.Equal(("Cartouche", "Boîte", "9% - Réduit"), ((string)lignes.Rows[0].Cells["Designation"].Value, (string)lignes.Rows[0].Cells["Unite"].Value, (string)lignes.Rows[0].Cells["TVA"].Value));
 
+        // Une remise tapée, le pointeur restant sur la grille, est gardée entière ; le pointeur
+        // qui quitte vraiment la grille termine la saisie et enregistre.
+        Cursor.Position = lignes.PointToScreen(new Point(lignes.Width / 2, lignes.Height / 2));
+        lignes.CurrentCell = lignes.Rows[0].Cells["Remise"];
+        lignes.BeginEdit(true);
+        lignes.EditingControl.Text = "1";
+        Outils.Appeler(lignes, "OnMouseLeave", EventArgs.Empty);
+        Assert.True(lignes.IsCurrentCellInEditMode);
+        lignes.EditingControl.Text = "10";
+        Cursor.Position = lignes.PointToScreen(new Point(-20, -20));
+        Outils.Appeler(lignes, "OnMouseLeave", EventArgs.Empty);
+        Assert.Equal(2250m, db.GetFactureById(Courante(f).Id)!.TotalHT);
+
         // Désignation saisie à l'identique d'un article : prix et taux complétés en quittant la cellule.
         Controles.Bouton(f, "Créer une ligne").PerformClick();
         lignes.EndEdit();
@@ -132,7 +145,7 @@ public class FactureTests
         lignes.Rows[1].Cells["Quantite"].Value = "2";
         Outils.Appeler(f, "SauvegarderSiPossible");
         var enregistree = db.GetFactureById(Courante(f).Id)!;
-        Assert.Equal(2500m + 1200m, enregistree.TotalHT);
+        Assert.Equal(2250m + 1200m, enregistree.TotalHT);
 
         // Le bouton 🗑 d'une ligne la retire.
         Outils.Appeler(lignes, "OnCellClick", new DataGridViewCellEventArgs(lignes.Columns["Supprimer"].Index, 0));
@@ -215,8 +228,12 @@ public class FactureTests
         var db = Outils.NouvelleBase();
         var client = Outils.Client(db, "SARL ALPHA");
         Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, lignes: (100m, 19m));
-        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: (200m, 19m));
+        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: new[] { (200m, 19m), (800m, 9m) });
         using var f = Fenetre(db);
+        // La grille des lignes a le focus, comme après une saisie.
+        Outils.Appeler(f, "ShowSaisie");
+        var lignes = Outils.Champ<DataGridView>(f, "dgvLignes");
+        lignes.Focus();
         Outils.Appeler(f, "ShowListe");
         var grille = Outils.Champ<DataGridView>(f, "dgvFactures");
         Assert.Equal(2, grille.Rows.Count);
@@ -233,6 +250,13 @@ public class FactureTests
         Assert.Equal(brouillon.Numero, Courante(f).Numero);
         Assert.Equal(brouillon.Numero, Outils.Champ<TextBox>(f, "txtNumero").Text);
         Assert.True(Outils.Champ<Panel>(f, "pnlSaisie").Visible);
+
+        // Les deux lignes sont à l'écran et comptées ; l'enregistrement suivant les garde toutes.
+        Outils.Appeler(f, "SauvegarderSiPossible");
+        Assert.Equal(new[] { "Ligne 2", "Ligne 3" }, lignes.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Designation"].Value?.ToString()));
+        Assert.Equal((1000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalHT").Text);
+        Outils.Appeler(f, "ActionSauvegarder");
+        Assert.Equal(2, db.GetFactureById(brouillon.Id)!.Lignes.Count);
     }
 
     [Fact]
@@ -252,6 +276,7 @@ public class FactureTests
         Outils.Appeler(f, "ActionNouvelle");
         Outils.Appeler(f, "ShowDevis");
         var grille = Outils.Champ<DataGridView>(f, "dgvDevis");
+        Assert.Equal(((30000m).ToString("N2") + " DA", (35700m).ToString("N2") + " DA"), (grille.Rows[0].Cells["HT"].Value, grille.Rows[0].Cells["TTC"].Value));
         grille.Rows[0].Selected = true;
         Outils.Appeler(f, "OuvrirDevis");
         Assert.Equal($"DEV-{Annee}-0001", Courante(f).Numero);

@@ -11,10 +11,10 @@ namespace FacturationDZ.Tests;
 
 public class PaiementsTests
 {
-    /// <summary>Remplit le dialogue « Enregistrer un paiement » puis clique Enregistrer.</summary>
-    private static void Saisir(Form dialogue, string montant, string mode, string banque)
+    /// <summary>Remplit le dialogue « Enregistrer un paiement » (montant null : celui proposé) puis clique Enregistrer.</summary>
+    private static void Saisir(Form dialogue, string? montant, string mode, string banque)
     {
-        Controles.Tous<TextBox>(dialogue)[0].Text = montant;
+        if (montant != null) Controles.Tous<TextBox>(dialogue)[0].Text = montant;
         var listes = Controles.Tous<ComboBox>(dialogue);
         listes[0].Text = mode;
         listes[1].Text = banque;
@@ -41,8 +41,9 @@ public class PaiementsTests
         Assert.Equal("◐ OUVERT", Outils.Champ<Label>(f, "lblStatutPaiement").Text);
         Assert.Equal(StatutFacture.Validee, db.GetFactureById(facture.Id)!.Statut);
 
-        // Le solde réglé en espèces : la facture passe payée.
-        Outils.Repondre(() => Outils.Appeler(f, "ActionAjouterPaiement"), autre: d => Saisir(d, "69000", "Espèces", ""));
+        // Le solde, montant proposé tel quel, réglé en espèces : la facture passe payée.
+        Outils.Repondre(() => Outils.Appeler(f, "ActionAjouterPaiement"), autre: d => { Saisir(d, null, "Espèces", ""); if (d.Visible) d.Close(); });
+        Assert.Equal(119000m, db.GetReglements(facture.Id).Sum(x => x.Montant));
         Assert.Equal(StatutFacture.Payee, db.GetFactureById(facture.Id)!.Statut);
         Assert.Equal("✔ PAYÉE", Outils.Champ<Label>(f, "lblStatutPaiement").Text);
 
