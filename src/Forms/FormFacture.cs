@@ -2184,6 +2184,9 @@ public class FormFacture : Form
                 { cboFactureOrigine.SelectedIndex = i; break; }
             }
         }
+        // An edit still open in the grid is dropped first: ending it while the rows are cleared
+        // would auto-save the previous document's lines into the one being loaded.
+        dgvLignes.CancelEdit();
         dgvLignes.Rows.Clear();
         foreach (LigneFacture l in _facture.Lignes)
         {

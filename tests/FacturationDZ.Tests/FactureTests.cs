@@ -257,6 +257,12 @@ public class FactureTests
         Assert.Equal((1000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalHT").Text);
         Outils.Appeler(f, "ActionSauvegarder");
         Assert.Equal(2, db.GetFactureById(brouillon.Id)!.Lignes.Count);
+
+        // Un nouveau devis, une saisie restant ouverte dans la grille, part vide et n'est pas enregistré.
+        lignes.BeginEdit(true);
+        Outils.Appeler(f, "ActionNouveauDevis");
+        Assert.Equal(0, lignes.Rows.Count);
+        Assert.DoesNotContain(db.ListerFactures(), x => x.Type == TypeFacture.Devis);
     }
 
     [Fact]
