@@ -41,7 +41,8 @@ public class PaiementsTests
         Assert.Equal("◐ OUVERT", Outils.Champ<Label>(f, "lblStatutPaiement").Text);
         Assert.Equal(StatutFacture.Validee, db.GetFactureById(facture.Id)!.Statut);
 
-        // Le solde, montant proposé tel quel, réglé en espèces : la facture passe payée.
+        // Le solde, montant proposé tel quel, réglé en espèces : la facture passe payée. Un montant
+        // refusé laisserait le dialogue ouvert : il est alors fermé, et le test échoue au lieu d'attendre.
         Outils.Repondre(() => Outils.Appeler(f, "ActionAjouterPaiement"), autre: d => { Saisir(d, null, "Espèces", ""); if (d.Visible) d.Close(); });
         Assert.Equal(119000m, db.GetReglements(facture.Id).Sum(x => x.Montant));
         Assert.Equal(StatutFacture.Payee, db.GetFactureById(facture.Id)!.Statut);
