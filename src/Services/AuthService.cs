@@ -1,9 +1,10 @@
 /*
- * Stores an optional user name and a salted SHA-256 password hash in the configuration table,
- * through DatabaseService, and checks login attempts against them. It also lets the credentials be
- * replaced with a reset code computed from the machine id and a counter. Protection counts as on
- * only when the active flag is "1" and a hash is stored. Turning it off leaves the user name, hash
- * and salt in place.
+ * Stores an optional user name and a salted PBKDF2 (HMAC-SHA-256) password hash in the
+ * configuration table, through DatabaseService, and checks login attempts against them; a hash in
+ * the former single SHA-256 form still matches and is replaced at that login. It also lets the
+ * credentials be replaced with a reset code computed from the machine id and a counter. Protection
+ * counts as on only when the active flag is "1" and a hash is stored. Turning it off leaves the user
+ * name, hash and salt in place.
  */
 using System;
 using System.Security.Cryptography;
@@ -14,8 +15,8 @@ namespace FacturationDZ.Services
     /// <summary>
     /// Protection optionnelle d'accès à DigiFact par utilisateur + mot de passe.
     /// 
-    /// Le mot de passe n'est jamais stocké en clair : seul un hash SHA-256 salé est persisté
-    /// dans la table _CONFIG (clés AuthActif, AuthUser, AuthHash, AuthSalt).
+    /// Le mot de passe n'est jamais stocké en clair : seul un hash PBKDF2 (HMAC-SHA-256) salé
+    /// est persisté dans la table _CONFIG (clés AuthActif, AuthUser, AuthHash, AuthSalt).
     /// 
     /// Si le mot de passe est oublié, un code de réinitialisation peut être saisi
     /// (voir LicenseService.ComputeExpectedAuthResetCode).
@@ -32,6 +33,13 @@ namespace FacturationDZ.Services
         private const string CFG_HASH      = "AuthHash";
         private const string CFG_SALT      = "AuthSalt";
         private const string CFG_RESET_CNT = "AuthResetCount";
+
+        /// <summary>
+        /// Marks a hash computed with PBKDF2; a stored hash without it is the former single SHA-256
+        /// round, still accepted at login and then replaced.
+        /// </summary>
+        private const string PREFIXE_PBKDF2 = "PBKDF2$";
+        private const int ITERATIONS_PBKDF2 = 100000;
 
         private readonly DatabaseService _db;
         private readonly LicenseService _license;
@@ -73,10 +81,14 @@ namespace FacturationDZ.Services
 
             string saltB64 = _db.GetConfig(CFG_SALT, "");
             string hashStocke = _db.GetConfig(CFG_HASH, "");
-            // The hash is recomputed with the stored salt. A null password is hashed as empty, the
-            // same way DefinirIdentifiants handles it.
-            string hashCalcule = CalculerHash(motDePasse ?? "", saltB64);
-            return string.Equals(hashCalcule, hashStocke, StringComparison.Ordinal);
+            // The hash is recomputed with the stored salt, in the form the stored hash has. A null
+            // password is hashed as empty, the same way DefinirIdentifiants handles it.
+            bool pbkdf2 = hashStocke.StartsWith(PREFIXE_PBKDF2, StringComparison.Ordinal);
+            string hashCalcule = CalculerHash(motDePasse ?? "", saltB64, pbkdf2);
+            bool valide = string.Equals(hashCalcule, hashStocke, StringComparison.Ordinal);
+            // A hash in the former single-round form is stored again in the PBKDF2 form.
+            if (valide && !pbkdf2) DefinirIdentifiants(userConfig, motDePasse ?? "");
+            return valide;
         }
 
         /// <summary>
@@ -84,7 +96,7 @@ namespace FacturationDZ.Services
         /// </summary>
         public void DefinirIdentifiants(string utilisateur, string motDePasse)
         {
-            // Sel aléatoire (16 octets) puis hash SHA-256 salé : même un accès brut à la base
+            // Sel aléatoire (16 octets) puis hash PBKDF2 salé : même un accès brut à la base
             // de données ne permet pas de retrouver le mot de passe en clair.
             byte[] sel = new byte[16];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(sel);
@@ -115,8 +127,17 @@ namespace FacturationDZ.Services
             _db.SetConfig(CFG_ACTIF, "0");
         }
 
-        private static string CalculerHash(string motDePasse, string saltBase64)
+        private static string CalculerHash(string motDePasse, string saltBase64, bool pbkdf2 = true)
         {
+            if (pbkdf2)
+            {
+                // PBKDF2-HMAC-SHA-256 over the salt's bytes: every guess of an offline attack costs
+                // ITERATIONS_PBKDF2 rounds instead of one.
+                using var kdf = new Rfc2898DeriveBytes(motDePasse, Convert.FromBase64String(saltBase64),
+                    ITERATIONS_PBKDF2, HashAlgorithmName.SHA256);
+                return PREFIXE_PBKDF2 + Convert.ToBase64String(kdf.GetBytes(32));
+            }
+            // Former form, read only to check a hash stored before PBKDF2.
             using var sha = SHA256.Create();
             // The salt's base64 text, not its raw bytes, is joined to the password with "|" and
             // hashed as UTF-8. For example, salt "abc=" and password "x" hash the text "abc=|x".

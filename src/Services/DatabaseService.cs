@@ -753,13 +753,13 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
             int annee = DateTime.Today.Year;
             using var conn = new SQLiteConnection(_connectionString);
             conn.Open();
-            // Counts rows whose stored Date falls in the current year and whose number starts with
-            // the prefix, then adds one. Example: with 12 FAC rows dated this year the result is
+            // Counts rows whose number starts with the prefix and the current year, whatever their
+            // stored Date, then adds one. Example: with 12 numbers FAC-<year>-… the result is
             // FAC-<year>-0013. D4 pads to four digits, and a 10000th number simply gets five.
             // Nothing is reserved here; because Numero is UNIQUE, a number that already exists
             // makes the insert in SauvegarderFacture fail and roll back.
-            using var cmd = new SQLiteCommand(
-                $"SELECT COUNT(*) FROM Factures WHERE strftime('%Y', Date)='{annee}' AND Numero LIKE '{prefix}%'", conn);
+            using var cmd = new SQLiteCommand("SELECT COUNT(*) FROM Factures WHERE Numero LIKE @motif", conn);
+            cmd.Parameters.AddWithValue("@motif", $"{prefix}-{annee}-%");
             int seq = Convert.ToInt32(cmd.ExecuteScalar()) + 1;
             return $"{prefix}-{annee}-{seq:D4}";
         }
@@ -784,11 +784,9 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
                                 SELECT last_insert_rowid();";
                     using var cmd = new SQLiteCommand(insertSql, conn, trans);
                     BindFacture(cmd, f);
-                    // f.Id is set before the commit, so if a later line insert fails and the
-                    // transaction rolls back, the object keeps an id that no longer exists in the
-                    // table.
+                    // f.Id is set only after the commit, so if a later line insert fails and the
+                    // transaction rolls back, the object stays new and the next save inserts it.
                     factureId = Convert.ToInt32(cmd.ExecuteScalar());
-                    f.Id = factureId;
                 }
                 else
                 {
@@ -835,6 +833,7 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
 
                 // Commits only after every line insert has succeeded; the returned id equals f.Id.
                 trans.Commit();
+                f.Id = factureId;
                 return factureId;
             }
             catch
@@ -899,9 +898,8 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
                 var f = LireFactureBase(r);
                 // For each row the client, the lines and, when set, the bank account are loaded by
                 // further queries, so a list of n documents costs up to 3n + 1 queries; the client
-                // and bank lookups each open another connection. Convert.ToInt32 throws on a NULL
-                // ClientId, so every listed row needs a client id.
-                f.Client = GetClientById(Convert.ToInt32(r["ClientId"]));
+                // and bank lookups each open another connection. A NULL ClientId leaves Client null.
+                f.Client = r["ClientId"] != DBNull.Value ? GetClientById(Convert.ToInt32(r["ClientId"])) : null;
                 // Lines are read on the same connection while the outer reader is still open,
                 // which SQLite permits.
                 f.Lignes = GetLignesFacture(f.Id, conn);
@@ -926,7 +924,7 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
             using var r = cmd.ExecuteReader();
             if (!r.Read()) return null;
             var f = LireFactureBase(r);
-            f.Client = GetClientById(Convert.ToInt32(r["ClientId"]));
+            f.Client = r["ClientId"] != DBNull.Value ? GetClientById(Convert.ToInt32(r["ClientId"])) : null;
             f.Lignes = GetLignesFacture(f.Id, conn);
             if (f.CompteBancaireId.HasValue)
                 f.CompteBancaire = GetCompteBancaireById(f.CompteBancaireId.Value);
@@ -1235,7 +1233,7 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
                     FactureId      = Convert.ToInt32(reader["FactureId"]),
                     FactureNumero  = reader["FactureNumero"]?.ToString(),
                     ClientId       = (reader["ClientId"] == DBNull.Value) ? 0 : Convert.ToInt32(reader["ClientId"]),
-                    ClientNom      = reader["ClientNom"]?.ToString() ?? "(Client supprimé)"
+                    ClientNom      = reader["ClientNom"] as string ?? "(Client supprimé)"
                 });
             }
             return liste;

@@ -1,7 +1,8 @@
 /*
  * Règles de calcul sur lesquelles reposent les documents : montant en lettres, timbre fiscal
  * (espèces seulement, client exonéré, plafond), ventilation de la TVA avec remise, numérotation
- * par type, et créances (brouillons et avoirs annulés exclus, trop-perçu).
+ * par type et par année du numéro, enregistrement refusé puis repris, et créances (brouillons et
+ * avoirs annulés exclus, trop-perçu, document sans client).
  */
 using FacturationDZ.Models;
 using FacturationDZ.Services;
@@ -54,12 +55,28 @@ public class ReglesTests
         var db = Outils.NouvelleBase();
         var client = Outils.Client(db, "SARL ALPHA");
         Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: (1m, 19m));
-        Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: (1m, 19m));
+        var deuxieme = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: (1m, 19m));
         Outils.Document(db, client, TypeFacture.Devis, StatutFacture.Brouillon, lignes: (1m, 19m));
         int annee = DateTime.Today.Year;
+        // Daté de l'année précédente, un numéro de l'année compte encore.
+        deuxieme.Date = new DateTime(annee - 1, 12, 31);
+        db.SauvegarderFacture(deuxieme);
         Assert.Equal($"FAC-{annee}-0003", db.GenererNumeroFacture(TypeFacture.Facture));
         Assert.Equal($"DEV-{annee}-0002", db.GenererNumeroFacture(TypeFacture.Devis));
         Assert.Equal($"AVO-{annee}-0001", db.GenererNumeroFacture(TypeFacture.AvoirClient));
+    }
+
+    [Fact]
+    public void Enregistrement_UneLigneRefuseeLaisseLeDocumentNouveau_EtLeSuivantLEnregistre()
+    {
+        var db = Outils.NouvelleBase();
+        var f = new Facture { Numero = db.GenererNumeroFacture(TypeFacture.Facture), Client = Outils.Client(db, "SARL ALPHA") };
+        f.Lignes.Add(new LigneFacture { Ordre = 1, Unite = "U", Quantite = 1, PrixUnitaireHT = 100m, TauxTVA = 19m });
+        Assert.ThrowsAny<Exception>(() => db.SauvegarderFacture(f));
+        Assert.Equal(0, f.Id);
+        f.Lignes[0].Designation = "Prestation";
+        db.SauvegarderFacture(f);
+        Assert.Equal(100m, Assert.Single(db.ListerFactures()).TotalHT);
     }
 
     [Fact]
@@ -78,5 +95,11 @@ public class ReglesTests
         Assert.Empty(db.ListerCreances());
         // Le tableau de bord, lui, compte aussi les brouillons dans les impayés.
         Assert.Equal(5950m, db.GetStatsDashboard().MontantImpaye);
+
+        // Un document sans client (devis d'un client supprimé, puis converti) se lit et se liste.
+        var sansClient = Outils.Document(db, null!, TypeFacture.Facture, StatutFacture.Validee, lignes: (100m, 19m));
+        Assert.Null(db.GetFactureById(sansClient.Id)!.Client);
+        Assert.Equal("(Client supprimé)", Assert.Single(db.ListerCreances()).ClientNom);
+        Assert.Equal(5950m + 119m, db.GetStatsDashboard().MontantImpaye);
     }
 }

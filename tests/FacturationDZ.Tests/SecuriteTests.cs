@@ -3,6 +3,8 @@
  * (fenêtre de licence, essai expiré qui ne laisse pas passer), aide, « À propos » et confirmation
  * de sortie. Aucun test ne fabrique de clé de licence ni de code : seuls des codes faux sont saisis.
  */
+using System.Security.Cryptography;
+using System.Text;
 using FacturationDZ.Forms;
 using FacturationDZ.Models;
 using FacturationDZ.Services;
@@ -44,6 +46,18 @@ public class SecuriteTests
         Assert.False(auth.ProtectionActive);
         Assert.Equal(new[] { "Le mot de passe doit contenir au moins 4 caractères.", "Les deux mots de passe ne correspondent pas.",
             "Paramètres de sécurité enregistrés.", "Mot de passe actuel incorrect.", "Protection par mot de passe désactivée." }, textes);
+
+        // Le hash n'est pas un simple SHA-256 ; un mot de passe enregistré sous cette ancienne forme
+        // ouvre encore, et son hash est remplacé.
+        using var sha = SHA256.Create();
+        string ancien = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(db.GetConfig("AuthSalt") + "|abcd")));
+        Assert.NotEqual(ancien, db.GetConfig("AuthHash"));
+        db.SetConfig("AuthHash", ancien);
+        db.SetConfig("AuthActif", "1");
+        Assert.True(auth.VerifierIdentifiants("admin", "abcd"));
+        Assert.NotEqual(ancien, db.GetConfig("AuthHash"));
+        Assert.True(auth.VerifierIdentifiants("admin", "abcd"));
+        Assert.False(auth.VerifierIdentifiants("admin", "abce"));
     }
 
     [Fact]
