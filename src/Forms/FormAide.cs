@@ -40,7 +40,8 @@ namespace FacturationDZ.Forms
             // the panel's client area and not show.
             header.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, header.Height - 1, header.Width, header.Height - 1);
+                using var pen = new Pen(GunaTheme.Border);
+                e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1);
             };
             var lbIcon = new Label
             {
@@ -76,7 +77,8 @@ namespace FacturationDZ.Forms
             // line.
             footer.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, footer.Width, 0);
+                using var pen = new Pen(GunaTheme.Border);
+                e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0);
             };
 
             var btnSite = GunaTheme.MakeButton("🌐  Visiter editeur-facturation.example", GunaTheme.Primary, Color.White, 190, 38, 10);

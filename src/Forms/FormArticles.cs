@@ -44,7 +44,8 @@ namespace FacturationDZ.Forms
             };
             toolbar.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
+                using var pen = new Pen(GunaTheme.Border);
+                e.Graphics.DrawLine(pen, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
             };
 
             var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.Transparent };

@@ -27,7 +27,7 @@ namespace FacturationDZ.Forms
             Font = GunaTheme.F9; BackColor = GunaTheme.Bg;
 
             var toolbar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = GunaTheme.Card, Padding = new Padding(16, 10, 16, 10) };
-            toolbar.Paint += (s, e) => e.Graphics.DrawLine(new System.Drawing.Pen(GunaTheme.Border), 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
+            toolbar.Paint += (s, e) => { using var pen = new System.Drawing.Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1); };
             var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.Transparent };
             var btnAjouter = GunaTheme.MakeButton("+ Nouveau client", GunaTheme.Primary, System.Drawing.Color.White, 150, 36, 10);
             btnAjouter.Click += (s, e) => ActionAjouter();

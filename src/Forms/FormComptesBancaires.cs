@@ -43,7 +43,7 @@ namespace FacturationDZ.Forms
             };
             // The one-pixel line on the toolbar's last row separates it from the grid.
             toolbar.Paint += (s, e) =>
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
+                { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1); };
 
             var fl = new FlowLayoutPanel
             {
@@ -249,7 +249,7 @@ namespace FacturationDZ.Forms
             // Boutons
             var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = GunaTheme.Card };
             btnPanel.Paint += (s, e) =>
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, btnPanel.Width, 0);
+                { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, btnPanel.Width, 0); };
 
             var btnSave = GunaTheme.MakeButton("Enregistrer", GunaTheme.Primary, Color.White, 200, 40, 8);
             // For a 200-pixel button, (440 − 200) / 2 − 8 = 112.

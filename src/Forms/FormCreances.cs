@@ -84,7 +84,8 @@ namespace FacturationDZ.Forms
             var header = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = GunaTheme.Card };
             header.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, header.Height - 1, header.Width, header.Height - 1);
+                using var pen = new Pen(GunaTheme.Border);
+                e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1);
             };
             header.Controls.Add(new Label { Text = "📉 Rapport de créances — factures impayées", Font = GunaTheme.F13B, ForeColor = GunaTheme.Text, Left = 20, Top = 12, AutoSize = true });
 
@@ -158,7 +159,8 @@ namespace FacturationDZ.Forms
             var footer = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = GunaTheme.Card };
             footer.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, footer.Width, 0);
+                using var pen = new Pen(GunaTheme.Border);
+                e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0);
             };
             // A left padding of 534 keeps the hint text clear of the three buttons, the last of
             // which ends at 352 + 150 = 502 pixels.
@@ -338,7 +340,7 @@ namespace FacturationDZ.Forms
                 MessageBox.Show("Facture introuvable (peut-être supprimée).");
                 return;
             }
-            var frm = new FormPaiement(_db, facture);
+            using var frm = new FormPaiement(_db, facture);
             frm.ShowDialog(this);
             Charger(); // rafraîchir les soldes dus après enregistrement ou annulation
         }

@@ -49,7 +49,7 @@ namespace FacturationDZ.Forms
             lay.Controls.Add(cboTVA);
 
             var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = GunaTheme.Card, Padding = new Padding(0, 12, 0, 12) };
-            btnPanel.Paint += (s, e) => e.Graphics.DrawLine(new System.Drawing.Pen(GunaTheme.Border), 0, 0, btnPanel.Width, 0);
+            btnPanel.Paint += (s, e) => { using var pen = new System.Drawing.Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, btnPanel.Width, 0); };
             var btnSave = GunaTheme.MakeButton("Enregistrer", GunaTheme.Primary, System.Drawing.Color.White, 180, 40, 8);
             // With the 180-pixel button this gives (440 - 180) / 2 - 16 = 114.
             btnSave.Left = (440 - btnSave.Width) / 2 - 16;

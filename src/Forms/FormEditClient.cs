@@ -99,7 +99,7 @@ namespace FacturationDZ.Forms
                 Padding   = new Padding(0, 12, 0, 12)
             };
             btnPanel.Paint += (s, e) =>
-                e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, btnPanel.Width, 0);
+                { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, btnPanel.Width, 0); };
 
             var btnSave = GunaTheme.MakeButton("Enregistrer",
                               GunaTheme.Primary, Color.White, 200, 40, 8);

@@ -39,7 +39,7 @@ public class FormEditTaxe : Form
         Controls.Add(lblLib); Controls.Add(tbLib); Controls.Add(lblTaux); Controls.Add(tbTaux); Controls.Add(chkDef); Controls.Add(chkActif);
 
         var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = GunaTheme.Card };
-        btnPanel.Paint += (s, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, btnPanel.Width, 0);
+        btnPanel.Paint += (s, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, btnPanel.Width, 0); };
         var btnOk = GunaTheme.MakeButton("Enregistrer", GunaTheme.Primary, Color.White, 180, 40, 8);
         // Centres the 180-wide button on the nominal 400 form width: (400 - 180) / 2 - 8 = 102.
         btnOk.Left = (400 - btnOk.Width) / 2 - 8; btnOk.Top = 12;

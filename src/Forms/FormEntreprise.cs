@@ -49,7 +49,7 @@ namespace FacturationDZ.Forms
             // Added to the tab after the scrolling panel, so it is docked first and keeps the
             // bottom strip while the scrolling panel fills the rest.
             var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = GunaTheme.Card, Padding = new Padding(0, 12, 0, 12) };
-            btnPanel.Paint += (s, e) => e.Graphics.DrawLine(new System.Drawing.Pen(GunaTheme.Border), 0, 0, btnPanel.Width, 0);
+            btnPanel.Paint += (s, e) => { using var pen = new System.Drawing.Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, btnPanel.Width, 0); };
             var btnSave = GunaTheme.MakeButton("Enregistrer", GunaTheme.Primary, System.Drawing.Color.White, 200, 40, 8);
             // (820 - 200) / 2 - 16 = 294 pixels from the left.
             btnSave.Left = (820 - btnSave.Width) / 2 - 16;
@@ -73,6 +73,9 @@ namespace FacturationDZ.Forms
                 try { picLogo.Image = System.Drawing.Image.FromFile(_logoPath); } catch { }
             }
             logoPanel.Controls.Add(picLogo);
+            // The preview keeps its file locked while it lives, so it is released when the dialog
+            // closes: a later dialog can then overwrite that logo file.
+            FormClosed += (s, e) => picLogo.Image?.Dispose();
 
             var btnChoisirLogo = GunaTheme.MakeButton("Choisir un logo...", GunaTheme.Primary, System.Drawing.Color.White, 160, 34, 10);
             btnChoisirLogo.Left = 116; btnChoisirLogo.Top = 8;

@@ -40,9 +40,9 @@ public class FormFacture : Form
     private Facture _facture;
     /// <summary>
     /// Set to true only by DgvCellChanged, that is by edits in the line grid. Saving and
-    /// LoadFacture set it back to false. It decides whether auto-save runs, whether ActionNouvelle
-    /// asks to save first, and whether ActionPdf saves before exporting. Changes to header fields
-    /// alone do not set it.
+    /// LoadFacture set it back to false. It decides whether auto-save runs and whether
+    /// ActionNouvelle asks to save first. Changes to header fields alone do not set it, so
+    /// ActionPdf saves every document that is still editable.
     /// </summary>
     private bool _modifie = false;
 
@@ -482,8 +482,11 @@ public class FormFacture : Form
     {
         Panel top = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = GunaTheme.Card };
         // Draws a one-pixel border along the bottom edge on every repaint.
-        top.Paint += (_, e) => e.Graphics.DrawLine(
-            new Pen(GunaTheme.Border), 0, top.Height - 1, top.Width, top.Height - 1);
+        top.Paint += (_, e) =>
+        {
+            using var pen = new Pen(GunaTheme.Border);
+            e.Graphics.DrawLine(pen, 0, top.Height - 1, top.Width, top.Height - 1);
+        };
 
         Label lgoo = new Label
         {
@@ -634,8 +637,11 @@ public class FormFacture : Form
 
         // Footer sidebar — logo DigiFact
         Panel sbFooter = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = GunaTheme.Sidebar };
-        sbFooter.Paint += (_, e) => e.Graphics.DrawLine(
-            new Pen(GunaTheme.SidebarHover), 0, 0, sbFooter.Width, 0);
+        sbFooter.Paint += (_, e) =>
+        {
+            using var pen = new Pen(GunaTheme.SidebarHover);
+            e.Graphics.DrawLine(pen, 0, 0, sbFooter.Width, 0);
+        };
 
         // The logo is looked up in a Resources folder next to the executable; if the file is
         // absent, a text label is drawn instead.
@@ -765,7 +771,7 @@ public class FormFacture : Form
         // ── Barre supérieure document ────────────────────────
         Panel docBar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = GunaTheme.Card };
         // Bottom border of the document bar, drawn on every repaint.
-        docBar.Paint += (_, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, docBar.Height - 1, docBar.Width, docBar.Height - 1);
+        docBar.Paint += (_, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, docBar.Height - 1, docBar.Width, docBar.Height - 1); };
 
         // The initial text and colours are only placeholders; RefreshStatut overwrites them from
         // the document status.
@@ -1174,7 +1180,7 @@ public class FormFacture : Form
             BackColor = Color.FromArgb(249, 250, 251)
         };
         barBas.Paint += (_, e) =>
-            e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, barBas.Width, 0);
+            { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, barBas.Width, 0); };
 
         // Also stored in the btnAjoutLigne field so AppliquerVerrouillage can hide it. A new row
         // gets the default tax label, quantity "1", discount "0" and unit "U", stored as strings
@@ -1644,7 +1650,7 @@ public class FormFacture : Form
             Padding = new Padding(20, 10, 20, 10)
         };
         bar.Paint += (_, e) =>
-            e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, bar.Height - 1, bar.Width, bar.Height - 1);
+            { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, bar.Height - 1, bar.Width, bar.Height - 1); };
 
         FlowLayoutPanel flow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
 
@@ -1726,7 +1732,7 @@ public class FormFacture : Form
         // Barre haut
         Panel bar = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = GunaTheme.Card, Padding = new Padding(16, 10, 16, 10) };
         bar.Paint += (_, e) =>
-            e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, bar.Height - 1, bar.Width, bar.Height - 1);
+            { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, bar.Height - 1, bar.Width, bar.Height - 1); };
 
         FlowLayoutPanel flow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.Transparent, WrapContents = false };
 
@@ -2061,9 +2067,11 @@ public class FormFacture : Form
 
     private void ActionPdf()
     {
-        // Exports what is on screen: a document never saved or edited since its last save is saved
-        // first. If validation fails, Id stays 0 and the export stops.
-        if (_facture.Id == 0 || _modifie) ActionSauvegarder();
+        // Exports what is on screen: a document never saved, edited since its last save or still
+        // editable (its header may have changed) is saved first. If validation fails, Id stays 0
+        // and the export stops.
+        bool verrouille = _facture.Statut == StatutFacture.Validee || _facture.Statut == StatutFacture.Payee;
+        if (_facture.Id == 0 || _modifie || !verrouille) ActionSauvegarder();
         if (_facture.Id == 0) return;
         try
         {
@@ -2464,8 +2472,8 @@ public class FormFacture : Form
         { MessageBox.Show("Aucun article dans le catalogue.", "Info"); return; }
 
         // Modal picker built in code; choosing an article writes it into the current row of the
-        // line grid.
-        Form dlg = new Form
+        // line grid. It is disposed when this method returns.
+        using Form dlg = new Form
         {
             Text = "Choisir un article",
             Size = new Size(640, 440),
@@ -2579,7 +2587,8 @@ public class FormFacture : Form
     /// <summary>Recharge la liste des taxes depuis la base et met à jour la colonne.</summary>
     private void RechargerTaxes()
     {
-        // Only the combo items are rebuilt; cells already holding a label keep their text.
+        // Only the combo items are rebuilt; cells already holding a label keep their text, which
+        // stays among the items.
         _taxes = _db.ListerTaxes();
         DataGridViewComboBoxColumn? col = dgvLignes?.Columns["TVA"] as DataGridViewComboBoxColumn;
         if (col != null)
@@ -2587,6 +2596,8 @@ public class FormFacture : Form
             col.Items.Clear();
             foreach (Taxe t in _taxes)
                 col.Items.Add(FormatTaxeLabel(t));
+            foreach (DataGridViewRow row in dgvLignes!.Rows)
+                if (row.Cells["TVA"].Value is string label && !col.Items.Contains(label)) col.Items.Add(label);
         }
     }
 
@@ -2611,10 +2622,11 @@ public class FormFacture : Form
     /// <summary>Extrait le taux depuis un label "19% - Normal" ou "19.5% - Personnalisé".</summary>
     private static decimal ParseTaxeLabel(string? label)
     {
-        // Everything before the first '%' is parsed. A blank or unreadable label gives 19.
+        // Everything before the first '%' is parsed, a decimal comma (labels follow the regional
+        // settings) read as a point. A blank or unreadable label gives 19.
         if (string.IsNullOrWhiteSpace(label)) return 19m;
         string[] parts = label.Split('%');
-        if (decimal.TryParse(parts[0].Trim(), System.Globalization.NumberStyles.Any,
+        if (decimal.TryParse(parts[0].Trim().Replace(",", "."), System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.InvariantCulture, out decimal r))
             return r;
         return 19m;
@@ -2624,9 +2636,15 @@ public class FormFacture : Form
     private string TaxeLabelFromTaux(decimal taux)
     {
         // Looks for an exact rate match in the current taxes. A rate with no match gets a
-        // "Personnalisé" label built from the rate itself.
+        // "Personnalisé" label built from the rate itself, added to the column's choices: a combo
+        // cell whose value is not among them is blanked, and its rate lost, once it is edited.
         Taxe? t = _taxes.FirstOrDefault(x => x.Taux == taux);
-        if (t == null) return $"{taux:0.##}% - Personnalisé";
+        if (t == null)
+        {
+            string perso = $"{taux:0.##}% - Personnalisé";
+            if (dgvLignes?.Columns["TVA"] is DataGridViewComboBoxColumn col && !col.Items.Contains(perso)) col.Items.Add(perso);
+            return perso;
+        }
         return FormatTaxeLabel(t);
     }
 

@@ -36,7 +36,7 @@ namespace FacturationDZ.Forms
             Font = GunaTheme.F9; BackColor = GunaTheme.Bg; DoubleBuffered = true;
 
             var header = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = GunaTheme.Card };
-            header.Paint += (s, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, header.Height - 1, header.Width, header.Height - 1);
+            header.Paint += (s, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1); };
             var lblT = new Label { Text = $"Suivi des paiements  ·  {_facture.Numero}", Font = GunaTheme.F13B, ForeColor = GunaTheme.Text, Left = 20, Top = 10, AutoSize = true };
             var lblC = new Label { Text = _facture.Client?.RaisonSociale ?? "", Font = GunaTheme.F9, ForeColor = GunaTheme.Sub, Left = 20, Top = 36, AutoSize = true };
             header.Controls.Add(lblT); header.Controls.Add(lblC);
@@ -84,7 +84,7 @@ namespace FacturationDZ.Forms
             };
 
             var barAction = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = GunaTheme.Card, Padding = new Padding(16, 12, 16, 12) };
-            barAction.Paint += (s, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, barAction.Width, 0);
+            barAction.Paint += (s, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, barAction.Width, 0); };
             var btnNew = GunaTheme.MakeButton("+ Enregistrer un paiement", GunaTheme.Primary, Color.White, 220, 36, 10);
             btnNew.Click += (s, e) => ActionAjouterPaiement();
             var btnFacturePayee = GunaTheme.MakeButton("✔ Marquer Payée", GunaTheme.Success, Color.White, 160, 36, 10);
@@ -196,7 +196,7 @@ namespace FacturationDZ.Forms
             // Computed once when the dialog opens; it prefills the amount and is shown as a
             // reminder but does not cap what can be entered.
             decimal resteAPayer = _facture.TotalTTC - _db.GetTotalRegle(_facture.Id);
-            var dlg = new Form
+            using var dlg = new Form
             {
                 Text = "Enregistrer un paiement",
                 Size = new Size(460, 400),
@@ -283,10 +283,10 @@ namespace FacturationDZ.Forms
             btnValider.Margin = new Padding(0, 10, 0, 16);
             btnValider.Click += (s, e) =>
             {
-                // Spaces and non-breaking spaces used as group separators are removed and the
-                // comma becomes a point before an invariant parse, so 1 234,50 becomes 1234.50.
-                // Zero and negative amounts are rejected.
-                if (!decimal.TryParse(txtMontant.Text.Replace("\u00A0","").Replace(" ","").Replace(",", "."),
+                // Spaces, non-breaking and narrow non-breaking spaces used as group separators are
+                // removed and the comma becomes a point before an invariant parse, so 1 234,50
+                // becomes 1234.50. Zero and negative amounts are rejected.
+                if (!decimal.TryParse(txtMontant.Text.Replace("\u00A0","").Replace("\u202F","").Replace(" ","").Replace(",", "."),
                     System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal montant) || montant <= 0)
                 { MessageBox.Show("Montant invalide.", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 if ((cboMode.Text == "Chèque" || cboMode.Text == "Virement") && string.IsNullOrWhiteSpace(cboBanque.Text))

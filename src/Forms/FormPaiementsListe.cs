@@ -57,7 +57,7 @@ namespace FacturationDZ.Forms
             DoubleBuffered = true;
 
             var header = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = GunaTheme.Card };
-            header.Paint += (s, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, header.Height - 1, header.Width, header.Height - 1);
+            header.Paint += (s, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1); };
             header.Controls.Add(new Label { Text = "💰 Paiements reçus — tous les règlements", Font = GunaTheme.F13B, ForeColor = GunaTheme.Text, Left = 20, Top = 12, AutoSize = true });
 
             // ── Cartes des totaux ──────────────────────────────────────────

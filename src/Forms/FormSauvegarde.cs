@@ -143,7 +143,7 @@ namespace FacturationDZ.Forms
             var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = GunaTheme.Card, Padding = new Padding(0, 12, 0, 12) };
             // Draws a one-pixel line along the top edge of the button bar to separate it from the
             // scrolling content.
-            btnPanel.Paint += (s, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, 0, btnPanel.Width, 0);
+            btnPanel.Paint += (s, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, btnPanel.Width, 0); };
             var btnSave = GunaTheme.MakeButton("Enregistrer", GunaTheme.Primary, Color.White, 200, 40, 8);
             // Centres on the form width of 680 rather than the panel's width: (680 - 200) / 2 - 16
             // places the button at x 224.

@@ -30,7 +30,7 @@ public class FormTaxes : Form
         StartPosition = FormStartPosition.CenterScreen; Font = GunaTheme.F9; BackColor = GunaTheme.Bg;
 
         var toolbar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = GunaTheme.Card };
-        toolbar.Paint += (s, e) => e.Graphics.DrawLine(new Pen(GunaTheme.Border), 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
+        toolbar.Paint += (s, e) => { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1); };
         var toolbarBtns = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Padding = new Padding(12, 10, 12, 10) };
         var btnN = GunaTheme.MakeButton("+ Nouvelle taxe", GunaTheme.Primary, Color.White, 150, 36, 10); btnN.Click += (s, e) => ActionAjouter();
         var btnE = GunaTheme.MakeOutlineButton("✏ Modifier", GunaTheme.Primary, GunaTheme.Primary, 110, 36, 10);
@@ -94,7 +94,7 @@ public class FormTaxes : Form
 
     private void ActionAjouter()
     {
-        var f = new FormEditTaxe(new Taxe { Actif = true }, _db);
+        using var f = new FormEditTaxe(new Taxe { Actif = true }, _db);
         if (f.ShowDialog(this) == DialogResult.OK) Charger();
     }
 
@@ -105,7 +105,7 @@ public class FormTaxes : Form
         // cells. The edit form opens only if the Id is still found there.
         var taux = _db.ListerTaxes(actifSeulement: false).Find(x => x.Id == id);
         if (taux == null) return;
-        var f = new FormEditTaxe(taux, _db);
+        using var f = new FormEditTaxe(taux, _db);
         if (f.ShowDialog(this) == DialogResult.OK) Charger();
     }
 

@@ -74,6 +74,19 @@ public class FactureTests
         Assert.Equal($"PRO-{Annee}-0001", Courante(f).Numero);
         Outils.Champ<ComboBox>(f, "cboType").SelectedIndex = (int)TypeFacture.Facture;
         Assert.Equal($"FAC-{Annee}-0002", Courante(f).Numero);
+
+        // Sous des réglages régionaux français, le taux « 2,5% » de la liste est lu 2,5.
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+        try
+        {
+            db.AjouterTaxe(new Taxe { Libelle = "Spécial", Taux = 2.5m, Actif = true });
+            Outils.Appeler(f, "RechargerTaxes");
+            lignes.Rows.Add("Service", "U", "1", "1000", "0", "2,5% - Spécial");
+            Outils.Appeler(f, "ActionSauvegarder");
+            Assert.Equal(2.5m, Assert.Single(db.GetFactureById(Courante(f).Id)!.Lignes).TauxTVA);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -210,6 +223,19 @@ public class FactureTests
                      "19 %", "9 %", (19000m).ToString("N2"), (900m).ToString("N2"), "Timbre fiscal", (1100m).ToString("N2"),
                      "TOTAL TTC", (131000m).ToString("N2"), MontantEnLettres.Convertir(131000m), "RIB : 00100200300400500600" })
             Assert.Contains(attendu, texte);
+
+        // Depuis la saisie, le PDF suit l'écran : le mode de règlement changé sur un brouillon ouvert
+        // est enregistré, et le timbre imprimé.
+        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: (1000m, 19m));
+        using var f = Fenetre(db);
+        Outils.Appeler(f, "ShowListe");
+        Outils.Champ<DataGridView>(f, "dgvFactures").Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Numero"].Value == brouillon.Numero).Selected = true;
+        Outils.Appeler(f, "OuvrirDepuisListe");
+        Outils.Champ<ComboBox>(f, "cboMode").Text = "Espèces";
+        Outils.Appeler(f, "ActionPdf");
+        Assert.Equal("Espèces", db.GetFactureById(brouillon.Id)!.ModeReglement);
+        string chemin = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Factures_DZ", brouillon.Numero + ".pdf");
+        Assert.Contains("Timbre fiscal", TextePdf(File.ReadAllBytes(chemin)));
     }
 
     /// <summary>Texte des flux de contenu de toutes les pages (chaînes littérales, CP1252).</summary>
@@ -228,7 +254,7 @@ public class FactureTests
         var db = Outils.NouvelleBase();
         var client = Outils.Client(db, "SARL ALPHA");
         Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, lignes: (100m, 19m));
-        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: new[] { (200m, 19m), (800m, 9m) });
+        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: new[] { (200m, 19m), (800m, 7m) });
         using var f = Fenetre(db);
         // La grille des lignes a le focus, comme après une saisie.
         Outils.Appeler(f, "ShowSaisie");
@@ -255,8 +281,12 @@ public class FactureTests
         Outils.Appeler(f, "SauvegarderSiPossible");
         Assert.Equal(new[] { "Ligne 2", "Ligne 3" }, lignes.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Designation"].Value?.ToString()));
         Assert.Equal((1000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalHT").Text);
+        // Le taux 7 %, hors des taxes, reste choisi quand sa cellule est modifiée.
+        lignes.CurrentCell = lignes.Rows[1].Cells["TVA"];
+        lignes.BeginEdit(true);
+        lignes.EndEdit();
         Outils.Appeler(f, "ActionSauvegarder");
-        Assert.Equal(2, db.GetFactureById(brouillon.Id)!.Lignes.Count);
+        Assert.Equal(new[] { 19m, 7m }, db.GetFactureById(brouillon.Id)!.Lignes.Select(l => l.TauxTVA));
 
         // Un nouveau devis, une saisie restant ouverte dans la grille, part vide et n'est pas enregistré.
         lignes.BeginEdit(true);

@@ -33,7 +33,10 @@ public class PaiementsTests
         {
             Saisir(d, "0", "Chèque", "BNA");
             Saisir(d, "50000", "Chèque", "");
-            Saisir(d, "50000", "Chèque", "BNA");
+            // Montant écrit comme Windows l'affiche en français : espace fine insécable, virgule.
+            // Refusé, il laisserait le dialogue ouvert : il est alors fermé.
+            Saisir(d, "50\u202F000,00", "Chèque", "BNA");
+            if (d.Visible) d.Close();
         });
         Assert.Equal(new[] { "Montant invalide.", "Le champ Banque est obligatoire pour un paiement par chèque ou virement." }, textes);
         var r = Assert.Single(db.GetReglements(facture.Id));
