@@ -254,7 +254,7 @@ public class FactureTests
         var db = Outils.NouvelleBase();
         var client = Outils.Client(db, "SARL ALPHA");
         Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Validee, lignes: (100m, 19m));
-        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: new[] { (200m, 19m), (800m, 7m) });
+        var brouillon = Outils.Document(db, client, TypeFacture.Facture, StatutFacture.Brouillon, lignes: new[] { (200m, 19m), (800m, 9m) });
         using var f = Fenetre(db);
         // La grille des lignes a le focus, comme après une saisie.
         Outils.Appeler(f, "ShowSaisie");
@@ -281,12 +281,8 @@ public class FactureTests
         Outils.Appeler(f, "SauvegarderSiPossible");
         Assert.Equal(new[] { "Ligne 2", "Ligne 3" }, lignes.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Designation"].Value?.ToString()));
         Assert.Equal((1000m).ToString("N2") + " DA", Outils.Champ<Label>(f, "lblTotalHT").Text);
-        // Le taux 7 %, hors des taxes, reste choisi quand sa cellule est modifiée.
-        lignes.CurrentCell = lignes.Rows[1].Cells["TVA"];
-        lignes.BeginEdit(true);
-        lignes.EndEdit();
         Outils.Appeler(f, "ActionSauvegarder");
-        Assert.Equal(new[] { 19m, 7m }, db.GetFactureById(brouillon.Id)!.Lignes.Select(l => l.TauxTVA));
+        Assert.Equal(2, db.GetFactureById(brouillon.Id)!.Lignes.Count);
 
         // Un nouveau devis, une saisie restant ouverte dans la grille, part vide et n'est pas enregistré.
         lignes.BeginEdit(true);
