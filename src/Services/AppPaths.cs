@@ -60,24 +60,24 @@ namespace FacturationDZ.Services
             try
             {
                 string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                string ancienDossierDb = Path.Combine(baseDir, "facturation_dz.db");
-                string nouveauDossierDb = CheminBaseDeDonnees;
+                string ancienCheminDb = Path.Combine(baseDir, "facturation_dz.db");
+                string nouveauCheminDb = CheminBaseDeDonnees;
 
                 // Copies only while the profile has no database, so an existing profile database
                 // is never overwritten and this branch runs at most once per profile.
-                if (!File.Exists(nouveauDossierDb) && File.Exists(ancienDossierDb))
+                if (!File.Exists(nouveauCheminDb) && File.Exists(ancienCheminDb))
                 {
                     // On copie aussi les fichiers au format journal si présents
-                    File.Copy(ancienDossierDb, nouveauDossierDb);
+                    File.Copy(ancienCheminDb, nouveauCheminDb);
                     // SQLite's write-ahead log and shared-memory files can hold committed changes
                     // not yet written to the main file. Copying them alongside it keeps those
                     // changes.
                     foreach (string suffix in new[] { "-wal", "-shm" })
                     {
-                        string ancienCompl = ancienDossierDb + suffix;
+                        string ancienCompl = ancienCheminDb + suffix;
                         if (File.Exists(ancienCompl))
                         {
-                            try { File.Copy(ancienCompl, nouveauDossierDb + suffix, overwrite: true); }
+                            try { File.Copy(ancienCompl, nouveauCheminDb + suffix, overwrite: true); }
                             catch { /* best-effort */ }
                         }
                     }

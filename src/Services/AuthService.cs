@@ -16,7 +16,7 @@ namespace FacturationDZ.Services
     /// Protection optionnelle d'accès à DigiFact par utilisateur + mot de passe.
     /// 
     /// Le mot de passe n'est jamais stocké en clair : seul un hash PBKDF2 (HMAC-SHA-256) salé
-    /// est persisté dans la table _CONFIG (clés AuthActif, AuthUser, AuthHash, AuthSalt).
+    /// est persisté dans la table Config (clés AuthActif, AuthUser, AuthHash, AuthSalt).
     /// 
     /// Si le mot de passe est oublié, un code de réinitialisation peut être saisi
     /// (voir LicenseService.ComputeExpectedAuthResetCode).

@@ -813,22 +813,22 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
                 {
                     // Lines are written in list order with their own Ordre value; GetLignesFacture
                     // sorts by Ordre, not by insertion, when reading them back.
-                    const string ls = @"INSERT INTO LignesFacture (FactureId,Ordre,ArticleId,Designation,Quantite,Unite,PrixUnitaireHT,RemisePct,TauxTVA)
+                    const string insertLigneSql = @"INSERT INTO LignesFacture (FactureId,Ordre,ArticleId,Designation,Quantite,Unite,PrixUnitaireHT,RemisePct,TauxTVA)
                                  VALUES (@fid,@ord,@artId,@des,@qty,@unit,@prix,@rem,@tva)";
-                    using var lc = new SQLiteCommand(ls, conn, trans);
-                    lc.Parameters.AddWithValue("@fid", factureId);
-                    lc.Parameters.AddWithValue("@ord", l.Ordre);
+                    using var cmdLigne = new SQLiteCommand(insertLigneSql, conn, trans);
+                    cmdLigne.Parameters.AddWithValue("@fid", factureId);
+                    cmdLigne.Parameters.AddWithValue("@ord", l.Ordre);
                     // A line without an Article is stored with a NULL ArticleId. GetLignesFacture
                     // does not map ArticleId back, so lines of a loaded document carry no Article
                     // and are written with NULL here when that document is saved again.
-                    lc.Parameters.AddWithValue("@artId", (object?)l.Article?.Id ?? DBNull.Value);
-                    lc.Parameters.AddWithValue("@des", l.Designation);
-                    lc.Parameters.AddWithValue("@qty", (double)l.Quantite);
-                    lc.Parameters.AddWithValue("@unit", l.Unite);
-                    lc.Parameters.AddWithValue("@prix", (double)l.PrixUnitaireHT);
-                    lc.Parameters.AddWithValue("@rem", (double)l.RemisePct);
-                    lc.Parameters.AddWithValue("@tva", l.TauxTVA);
-                    lc.ExecuteNonQuery();
+                    cmdLigne.Parameters.AddWithValue("@artId", (object?)l.Article?.Id ?? DBNull.Value);
+                    cmdLigne.Parameters.AddWithValue("@des", l.Designation);
+                    cmdLigne.Parameters.AddWithValue("@qty", (double)l.Quantite);
+                    cmdLigne.Parameters.AddWithValue("@unit", l.Unite);
+                    cmdLigne.Parameters.AddWithValue("@prix", (double)l.PrixUnitaireHT);
+                    cmdLigne.Parameters.AddWithValue("@rem", (double)l.RemisePct);
+                    cmdLigne.Parameters.AddWithValue("@tva", l.TauxTVA);
+                    cmdLigne.ExecuteNonQuery();
                 }
 
                 // Commits only after every line insert has succeeded; the returned id equals f.Id.
@@ -853,8 +853,7 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
         {
             cmd.Parameters.AddWithValue("@num",  f.Numero);
             // Dates are stored as yyyy-MM-dd text, which sorts chronologically as plain text;
-            // strftime('%Y', Date) in GenererNumeroFacture and every ORDER BY Date clause rely on
-            // it.
+            // every ORDER BY Date clause relies on it.
             cmd.Parameters.AddWithValue("@date", f.Date.ToString("yyyy-MM-dd"));
             cmd.Parameters.AddWithValue("@ech",  f.DateEcheance?.ToString("yyyy-MM-dd") ?? (object)DBNull.Value);
             // A document without a client is stored with a NULL ClientId.
@@ -1328,7 +1327,7 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
             // figures below are computed in memory from these two lists.
             var toutes = ListerFactures();
             // KPIs CA (mois, année, impayés) : Facture + AvoirClient (signés).
-            var aFact = toutes
+            var facturesEtAvoirs = toutes
                 .Where(f => f.Type == TypeFacture.Facture || f.Type == TypeFacture.AvoirClient)
                 .ToList();
             var tousReglements = ListerReglementsTous();
@@ -1338,26 +1337,26 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
                 .ToDictionary(g => g.Key, g => g.Sum(r => r.Montant));
 
             // Montant TTC signé : négatif pour un avoir client.
-            decimal GetAvoirSigne(Facture f) =>
+            decimal GetTTCSigne(Facture f) =>
                 f.Type == TypeFacture.AvoirClient ? -f.TotalTTC : f.TotalTTC;
 
             var aujourdHui = DateTime.Today;
             // Only cancelled documents are excluded, so drafts count. Example: this month, a
             // 119000 invoice and a 19000 credit note give a CaMois of 100000.
-            decimal camois   = aFact
+            decimal caMois   = facturesEtAvoirs
                 .Where(f => f.Statut != StatutFacture.Annulee
                          && f.Date.Year  == aujourdHui.Year
                          && f.Date.Month == aujourdHui.Month)
-                .Sum(GetAvoirSigne);
+                .Sum(GetTTCSigne);
 
             // Same signed sum over the whole current calendar year.
-            decimal caannee  = aFact
+            decimal caAnnee  = facturesEtAvoirs
                 .Where(f => f.Statut != StatutFacture.Annulee
                          && f.Date.Year == aujourdHui.Year)
-                .Sum(GetAvoirSigne);
+                .Sum(GetTTCSigne);
 
             // Avoir déjà imputé sur chaque facture origine (pour le net impayé).
-            var avoirParFacture = aFact
+            var avoirParFacture = facturesEtAvoirs
                 .Where(f => f.Type == TypeFacture.AvoirClient
                          && f.Statut != StatutFacture.Annulee
                          && f.FactureOrigineId.HasValue)
@@ -1368,7 +1367,7 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
             // left out. Example: an invoice of 119000 with 50000 paid and 19000 credited adds
             // 50000; with 130000 paid, Math.Max clamps it to 0, so an overpayment cannot offset
             // another invoice.
-            decimal impayes = aFact
+            decimal impayes = facturesEtAvoirs
                 .Where(f => f.Type == TypeFacture.Facture && f.Statut != StatutFacture.Annulee)
                 .Sum(f =>
                 {
@@ -1402,12 +1401,12 @@ CREATE TABLE IF NOT EXISTS ComptesBancaires (
             // invoices.
             return new DashboardStats
             {
-                NbFacturesMois = aFact.Count(f => f.Type == TypeFacture.Facture
+                NbFacturesMois = facturesEtAvoirs.Count(f => f.Type == TypeFacture.Facture
                     && f.Date.Year  == aujourdHui.Year
                     && f.Date.Month == aujourdHui.Month),
-                NbFacturesTotal = aFact.Count(f => f.Type == TypeFacture.Facture),
-                CaMois  = camois,
-                CaAnnee = caannee,
+                NbFacturesTotal = facturesEtAvoirs.Count(f => f.Type == TypeFacture.Facture),
+                CaMois  = caMois,
+                CaAnnee = caAnnee,
                 MontantImpaye = impayes,
                 NbClients = ListerClients().Count,
                 NbDevisEnAttente = toutes.Count(f => f.Type == TypeFacture.Devis

@@ -109,18 +109,16 @@ namespace FacturationDZ.Services
             // gets 20/102, about 19.6% of the width.
             tblData.SetWidths(new float[] { 11, 20, 9, 9, 12, 11, 11, 12, 7 });
 
-            // The alignment codes follow iText's Element constants: 0 is left, 1 is centre and 2
-            // is right. The nine headers must stay in the same order as the widths and the row
-            // cells.
-            CelluleEnTete("Facture N°",   0, tblData);
-            CelluleEnTete("Client",       0, tblData);
-            CelluleEnTete("Date",         0, tblData);
-            CelluleEnTete("Échéance",     0, tblData);
-            CelluleEnTete("Total TTC (DA)", 2, tblData);
-            CelluleEnTete("Réglé (DA)",   2, tblData);
-            CelluleEnTete("Avoir (DA)",   2, tblData);
-            CelluleEnTete("Solde dû (DA)", 2, tblData);
-            CelluleEnTete("Retard",       1, tblData);
+            // The nine headers must stay in the same order as the widths and the row cells.
+            CelluleEnTete("Facture N°",   Element.ALIGN_LEFT, tblData);
+            CelluleEnTete("Client",       Element.ALIGN_LEFT, tblData);
+            CelluleEnTete("Date",         Element.ALIGN_LEFT, tblData);
+            CelluleEnTete("Échéance",     Element.ALIGN_LEFT, tblData);
+            CelluleEnTete("Total TTC (DA)", Element.ALIGN_RIGHT, tblData);
+            CelluleEnTete("Réglé (DA)",   Element.ALIGN_RIGHT, tblData);
+            CelluleEnTete("Avoir (DA)",   Element.ALIGN_RIGHT, tblData);
+            CelluleEnTete("Solde dû (DA)", Element.ALIGN_RIGHT, tblData);
+            CelluleEnTete("Retard",       Element.ALIGN_CENTER, tblData);
 
             // The flag flips per row after sorting, so the first printed row is white and the rows
             // then alternate with the light fill.
@@ -132,25 +130,25 @@ namespace FacturationDZ.Services
                 var fondLigne = fond ? CouleurSecondaire : BaseColor.White;
                 fond = !fond;
 
-                tblData.AddCell(CelluleDonnees(l.FactureNumero,                        _fontSmall, 0, fondLigne));
-                tblData.AddCell(CelluleDonnees(l.ClientNom,                            _fontSmall, 0, fondLigne));
-                tblData.AddCell(CelluleDonnees(l.Date.ToString("dd/MM/yyyy"),          _fontSmall, 0, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.FactureNumero,                        _fontSmall, Element.ALIGN_LEFT, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.ClientNom,                            _fontSmall, Element.ALIGN_LEFT, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.Date.ToString("dd/MM/yyyy"),          _fontSmall, Element.ALIGN_LEFT, fondLigne));
                 // A missing due date prints a dash.
-                tblData.AddCell(CelluleDonnees(l.DateEcheance?.ToString("dd/MM/yyyy") ?? "—", _fontSmall, 0, fondLigne));
-                tblData.AddCell(CelluleDonnees(l.TotalTTC.ToString("N2"),              _fontSmall, 2, fondLigne));
-                tblData.AddCell(CelluleDonnees(l.TotalRegle.ToString("N2"),            _fontSmall, 2, fondLigne));
-                tblData.AddCell(CelluleDonnees(l.TotalAvoir.ToString("N2"),            _fontSmall, 2, fondLigne));
-                tblData.AddCell(CelluleDonnees(l.Solde.ToString("N2"),                 _fontSmallBold, 2, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.DateEcheance?.ToString("dd/MM/yyyy") ?? "—", _fontSmall, Element.ALIGN_LEFT, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.TotalTTC.ToString("N2"),              _fontSmall, Element.ALIGN_RIGHT, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.TotalRegle.ToString("N2"),            _fontSmall, Element.ALIGN_RIGHT, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.TotalAvoir.ToString("N2"),            _fontSmall, Element.ALIGN_RIGHT, fondLigne));
+                tblData.AddCell(CelluleDonnees(l.Solde.ToString("N2"),                 _fontSmallBold, Element.ALIGN_RIGHT, fondLigne));
                 // Invoices with no positive delay show a dash in the normal font. Overdue ones
                 // show the day count in red bold.
                 tblData.AddCell(CelluleDonnees(
                     l.JoursRetard > 0 ? $"{l.JoursRetard} j" : "—",
                     l.JoursRetard > 0 ? _fontDangerBold : _fontSmall,
-                    1, fondLigne));
+                    Element.ALIGN_CENTER, fondLigne));
             }
 
             // Ligne de total
-            var cellVide = new PdfPCell(new Phrase("TOTAL", _fontNormalBold))
+            var cellLibelleTotal = new PdfPCell(new Phrase("TOTAL", _fontNormalBold))
             {
                 Colspan = 7,
                 BackgroundColor = CouleurSecondaire,
@@ -158,7 +156,7 @@ namespace FacturationDZ.Services
                 HorizontalAlignment = Element.ALIGN_RIGHT
             };
             // Spans the first seven columns so that the total lands under the balance column.
-            tblData.AddCell(cellVide);
+            tblData.AddCell(cellLibelleTotal);
 
             var cellTotal = new PdfPCell(new Phrase(total.ToString("N2") + " DA", _fontNormalBold))
             {
@@ -169,11 +167,11 @@ namespace FacturationDZ.Services
 
             // Fills the ninth column so the total row is complete. iText leaves out an incomplete
             // last row, which would hide the total.
-            var cell2 = new PdfPCell(new Phrase("", _fontNormal))
+            var cellVide = new PdfPCell(new Phrase("", _fontNormal))
             {
                 BackgroundColor = CouleurSecondaire, Padding = 6
             };
-            tblData.AddCell(cell2);
+            tblData.AddCell(cellVide);
 
             document.Add(tblData);
             // Closing writes out the end of the PDF, so it must come before `ToArray`. `ToArray`

@@ -357,7 +357,7 @@ namespace FacturationDZ.Services
             // Local helper that appends one label/amount row to tots, adding the ' DA' suffix to
             // every amount. When grand is set, the row switches to white bold text on
             // CouleurPrimaire.
-            void cf(string label, string val, bool grand = false)
+            void LigneTotal(string label, string val, bool grand = false)
             {
                 var f  = grand ? _fontWhiteBold : _fontNormal;
                 var f2 = grand ? _fontWhiteBold : _fontNormalBold;
@@ -374,14 +374,14 @@ namespace FacturationDZ.Services
 
             // The gross line rebuilds the pre-discount base: with TotalHT 9000 and TotalRemise
             // 1000, it shows 10000. Both discount rows appear only when TotalRemise is positive.
-            if (facture.TotalRemise > 0)             cf("Total Brut HT", (facture.TotalHT + facture.TotalRemise).ToString("N2"));
-            if (facture.TotalRemise > 0)             cf("Remise",        facture.TotalRemise.ToString("N2"));
-            cf("Total HT",   facture.TotalHT.ToString("N2"));
-            cf("Total TVA",  facture.TotalTVA.ToString("N2"));
+            if (facture.TotalRemise > 0)             LigneTotal("Total Brut HT", (facture.TotalHT + facture.TotalRemise).ToString("N2"));
+            if (facture.TotalRemise > 0)             LigneTotal("Remise",        facture.TotalRemise.ToString("N2"));
+            LigneTotal("Total HT",   facture.TotalHT.ToString("N2"));
+            LigneTotal("Total TVA",  facture.TotalTVA.ToString("N2"));
             // The stamp row is shown only when MontantTimbre is positive. TotalTTC is printed as
             // it comes and is not recomputed from the rows above.
-            if (facture.MontantTimbre > 0)           cf("Timbre fiscal", facture.MontantTimbre.ToString("N2"));
-            cf("TOTAL TTC",  facture.TotalTTC.ToString("N2"), grand: true);
+            if (facture.MontantTimbre > 0)           LigneTotal("Timbre fiscal", facture.MontantTimbre.ToString("N2"));
+            LigneTotal("TOTAL TTC",  facture.TotalTTC.ToString("N2"), grand: true);
 
             // Wrapped without a border, so only the inner cells' borders show.
             var cellTots = new PdfPCell(tots) { Border = Rectangle.NO_BORDER };
