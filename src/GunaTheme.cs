@@ -230,8 +230,8 @@ namespace FacturationDZ
             dgv.AutoSizeColumnsMode          = DataGridViewAutoSizeColumnsMode.Fill;
             dgv.DefaultCellStyle.Font        = F9;
             dgv.DefaultCellStyle.Padding     = new Padding(8, 0, 8, 0);
-            // Same RGB as AccentBg, so a selected row matches the menu highlight colour.
-            dgv.DefaultCellStyle.SelectionBackColor = Color.FromArgb(238, 242, 255);
+            // A selected row matches the menu highlight colour.
+            dgv.DefaultCellStyle.SelectionBackColor = AccentBg;
             dgv.DefaultCellStyle.SelectionForeColor = Text;
             dgv.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(250, 251, 255);
             dgv.ColumnHeadersDefaultCellStyle.BackColor   = Color.FromArgb(249, 250, 251);

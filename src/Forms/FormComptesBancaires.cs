@@ -17,13 +17,13 @@ namespace FacturationDZ.Forms
     // =========================================================================
     public class ComptesBancairesPanel : Panel
     {
-        private readonly FacturationDZ.Services.DatabaseService _db;
+        private readonly DatabaseService _db;
         /// <summary>
         /// The grid's columns and rows are rebuilt from scratch by Charger on every load.
         /// </summary>
         private DataGridView dgv;
 
-        public ComptesBancairesPanel(FacturationDZ.Services.DatabaseService db)
+        public ComptesBancairesPanel(DatabaseService db)
         {
             _db  = db;
             Dock = DockStyle.Fill;
@@ -178,7 +178,7 @@ namespace FacturationDZ.Forms
         /// <summary>
         /// The window is resizable, and the panel inside docks to fill it.
         /// </summary>
-        public FormComptesBancaires(FacturationDZ.Services.DatabaseService db)
+        public FormComptesBancaires(DatabaseService db)
         {
             Text            = "Comptes bancaires de l'entreprise";
             Size            = new Size(820, 500);
@@ -194,10 +194,10 @@ namespace FacturationDZ.Forms
     // =========================================================================
     public class FormEditCompteBancaire : Form
     {
-        private readonly FacturationDZ.Models.CompteBancaire _compte;
-        private readonly FacturationDZ.Services.DatabaseService _db;
+        private readonly CompteBancaire _compte;
+        private readonly DatabaseService _db;
 
-        public FormEditCompteBancaire(FacturationDZ.Models.CompteBancaire compte, FacturationDZ.Services.DatabaseService db)
+        public FormEditCompteBancaire(CompteBancaire compte, DatabaseService db)
         {
             _compte = compte;
             _db     = db;
@@ -216,12 +216,12 @@ namespace FacturationDZ.Forms
             Font             = GunaTheme.F9;
             BackColor        = GunaTheme.Bg;
 
-            // This vertical cursor is shared with the Lbl helper through its closure and advances
+            // This vertical cursor is shared with the Champ helper through its closure and advances
             // with each field.
             int y = 20;
             // Places a caption at y and its textbox 18 pixels lower, then moves y down 62. A null
             // value shows as an empty box.
-            Guna.UI2.WinForms.Guna2TextBox Lbl(string libelle, string valeur)
+            Guna.UI2.WinForms.Guna2TextBox Champ(string libelle, string valeur)
             {
                 var lbl = new Label { Text = libelle, Left = 20, Top = y, Width = 240, Height = 20, ForeColor = GunaTheme.Sub, Font = GunaTheme.F8 };
                 var tb  = GunaTheme.MakeTextBox(360, 36);
@@ -234,11 +234,11 @@ namespace FacturationDZ.Forms
 
             // The fields start at y = 20, 82, 144, 206 and 268, which leaves y at 330 for the
             // checkbox.
-            var tbBanque = Lbl("Banque *",      _compte.Banque);
-            var tbAgence = Lbl("Agence",        _compte.Agence);
-            var tbRib    = Lbl("RIB",           _compte.RIB);
-            var tbIban   = Lbl("IBAN",          _compte.IBAN);
-            var tbSwift  = Lbl("Swift / BIC",   _compte.Swift);
+            var tbBanque = Champ("Banque *",      _compte.Banque);
+            var tbAgence = Champ("Agence",        _compte.Agence);
+            var tbRib    = Champ("RIB",           _compte.RIB);
+            var tbIban   = Champ("IBAN",          _compte.IBAN);
+            var tbSwift  = Champ("Swift / BIC",   _compte.Swift);
 
             var chkDef = GunaTheme.MakeCheckBox("Compte par défaut (proposé automatiquement à la saisie)");
             chkDef.Left    = 20;

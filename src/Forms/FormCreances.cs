@@ -222,12 +222,12 @@ namespace FacturationDZ.Forms
             // the card top follows the panel's top padding of 12.
             const int hauteur = 68;
             var carte = GunaTheme.MakeCard(10, 2);
-            carte.Left = index * (260 + 28);
+            carte.Left = index * (260 + KpiGap);
             carte.Top = parent.Padding.Top;
             carte.Width = 260;
             carte.Height = hauteur;
             carte.Controls.Add(new Label { Text = titre, ForeColor = GunaTheme.Sub, Font = GunaTheme.F8, BackColor = GunaTheme.Card, TextAlign = ContentAlignment.MiddleCenter, Left = 6, Top = 8, Width = 248, AutoSize = false });
-            var lbl = new Label { Text = valeur, ForeColor = couleur, Font = new Font("Segoe UI", 12f, FontStyle.Bold), BackColor = GunaTheme.Card, TextAlign = ContentAlignment.MiddleCenter, Left = 6, Top = KpiGap, Width = 248, AutoSize = false };
+            var lbl = new Label { Text = valeur, ForeColor = couleur, Font = new Font("Segoe UI", 12f, FontStyle.Bold), BackColor = GunaTheme.Card, TextAlign = ContentAlignment.MiddleCenter, Left = 6, Top = 28, Width = 248, AutoSize = false };
             carte.Controls.Add(lbl);
             parent.Controls.Add(carte);
             _cartesKpi.Add(carte);

@@ -17,10 +17,10 @@ namespace FacturationDZ.Forms
         /// The record being edited. The window title and the save path both read its Id, and its
         /// properties are overwritten in place on save.
         /// </summary>
-        private readonly FacturationDZ.Models.Client _client;
-        private readonly FacturationDZ.Services.DatabaseService _db;
+        private readonly Client _client;
+        private readonly DatabaseService _db;
 
-        public FormEditClient(FacturationDZ.Models.Client client, FacturationDZ.Services.DatabaseService db)
+        public FormEditClient(Client client, DatabaseService db)
         {
             _client = client;
             _db     = db;
@@ -30,7 +30,7 @@ namespace FacturationDZ.Forms
         private void BuildUI()
         {
             // ── Fenêtre ───────────────────────────────────────────────────
-            this.Text            = _client.Id == 0 ? "Nouveau client" : "Modifier client";
+            Text                 = _client.Id == 0 ? "Nouveau client" : "Modifier client";
             Size                 = new Size(560, 560);
             StartPosition        = FormStartPosition.CenterParent;
             FormBorderStyle      = FormBorderStyle.FixedDialog;

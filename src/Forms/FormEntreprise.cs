@@ -65,12 +65,12 @@ namespace FacturationDZ.Forms
             };
             // Local copy of the logo path, captured by the button handlers below; it reaches
             // _ent.LogoPath only when the save button is clicked.
-            string? _logoPath = _ent.LogoPath;
-            if (!string.IsNullOrWhiteSpace(_logoPath) && System.IO.File.Exists(_logoPath))
+            string? logoPath = _ent.LogoPath;
+            if (!string.IsNullOrWhiteSpace(logoPath) && System.IO.File.Exists(logoPath))
             {
                 // An image that cannot be read leaves the picture box empty instead of failing the
                 // dialog.
-                try { picLogo.Image = System.Drawing.Image.FromFile(_logoPath); } catch { }
+                try { picLogo.Image = System.Drawing.Image.FromFile(logoPath); } catch { }
             }
             logoPanel.Controls.Add(picLogo);
             // The preview keeps its file locked while it lives, so it is released when the dialog
@@ -100,13 +100,13 @@ namespace FacturationDZ.Forms
                     picLogo.Image = null;
                     System.IO.File.Copy(dlg.FileName, dest, true);
                     picLogo.Image = System.Drawing.Image.FromFile(dest);
-                    _logoPath = dest;
+                    logoPath = dest;
                 }
                 catch (Exception ex) { MessageBox.Show("Impossible de charger ce logo :\n" + ex.Message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             };
             // Removing only clears the preview and sets the path to an empty string, which saving
             // then stores; the copied file stays on disk.
-            btnSupprLogo.Click += (s, e) => { picLogo.Image?.Dispose(); picLogo.Image = null; _logoPath = ""; };
+            btnSupprLogo.Click += (s, e) => { picLogo.Image?.Dispose(); picLogo.Image = null; logoPath = ""; };
 
             logoPanel.Controls.Add(btnChoisirLogo);
             logoPanel.Controls.Add(btnSupprLogo);
@@ -147,7 +147,7 @@ namespace FacturationDZ.Forms
                 _ent.NIN = tbNIN.Text; _ent.Telephone = tbTel.Text; _ent.Email = tbEmail.Text; _ent.SiteWeb = tbWeb.Text;
                 _ent.AssujettieALaTVA = chkTVA.Checked;
                 _ent.AssujettieAuTimbre = chkTimbre.Checked;
-                _ent.LogoPath = _logoPath;
+                _ent.LogoPath = logoPath;
                 _db.SetConfig("RS", _ent.RaisonSociale); _db.SetConfig("Adresse", _ent.Adresse);
                 _db.SetConfig("Wilaya", _ent.Wilaya); _db.SetConfig("NIF", _ent.NIF); _db.SetConfig("NIS", _ent.NIS);
                 _db.SetConfig("RC", _ent.RC); _db.SetConfig("AI", _ent.AI); _db.SetConfig("NIN", _ent.NIN);

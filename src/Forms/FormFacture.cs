@@ -488,7 +488,7 @@ public class FormFacture : Form
             e.Graphics.DrawLine(pen, 0, top.Height - 1, top.Width, top.Height - 1);
         };
 
-        Label lgoo = new Label
+        Label lblLogo = new Label
         {
             BackColor = Color.Transparent,
             Text = "  ⬡  DigiFact",
@@ -500,7 +500,7 @@ public class FormFacture : Form
             Padding = new Padding(12, 0, 0, 0)
         };
 
-        Label linfo = new Label
+        Label lblInfo = new Label
         {
             BackColor = Color.Transparent,
             Text = _entreprise.RaisonSociale + "   ·   NIF : " + _entreprise.NIF,
@@ -565,8 +565,8 @@ public class FormFacture : Form
         }
 
         top.Controls.Add(flowR);
-        top.Controls.Add(linfo);
-        top.Controls.Add(lgoo);
+        top.Controls.Add(lblInfo);
+        top.Controls.Add(lblLogo);
 
         Controls.Add(top);
     }
@@ -959,11 +959,10 @@ public class FormFacture : Form
         ReloadClients();
         pnlCli.Controls.Add(cboClient);
 
-        Guna.UI2.WinForms.Guna2Button btnAdd = GunaTheme.MakeButton("+", GunaTheme.Primary, Color.White, 36, 36, 6);
-        btnAdd.Left = 436; btnAdd.Top = 20;
-        btnAdd.Click += (_, _) => { new FormClients(_db).ShowDialog(this); ReloadClients(); };
-        pnlCli.Controls.Add(btnAdd);
-        btnAddCli = btnAdd;
+        btnAddCli = GunaTheme.MakeButton("+", GunaTheme.Primary, Color.White, 36, 36, 6);
+        btnAddCli.Left = 436; btnAddCli.Top = 20;
+        btnAddCli.Click += (_, _) => { new FormClients(_db).ShowDialog(this); ReloadClients(); };
+        pnlCli.Controls.Add(btnAddCli);
 
         flow2.Controls.Add(pnlCli);
 
@@ -1182,12 +1181,12 @@ public class FormFacture : Form
         barBas.Paint += (_, e) =>
             { using var pen = new Pen(GunaTheme.Border); e.Graphics.DrawLine(pen, 0, 0, barBas.Width, 0); };
 
-        // Also stored in the btnAjoutLigne field so AppliquerVerrouillage can hide it. A new row
+        // Kept in a field so AppliquerVerrouillage can hide it. A new row
         // gets the default tax label, quantity "1", discount "0" and unit "U", stored as strings
-        // that PD parses later.
-        Guna.UI2.WinForms.Guna2Button btnAjLigne = btnAjoutLigne = GunaTheme.MakeButton("+ Créer une ligne", GunaTheme.Primary, Color.White, 160, 34, 8);
-        btnAjLigne.Dock = DockStyle.Left;
-        btnAjLigne.Click += (_, _) =>
+        // that ParseDec parses later.
+        btnAjoutLigne = GunaTheme.MakeButton("+ Créer une ligne", GunaTheme.Primary, Color.White, 160, 34, 8);
+        btnAjoutLigne.Dock = DockStyle.Left;
+        btnAjoutLigne.Click += (_, _) =>
         {
             int rowIdx = dgvLignes.Rows.Add();
             // Définir la TVA par défaut
@@ -1201,10 +1200,10 @@ public class FormFacture : Form
             dgvLignes.BeginEdit(true);
         };
 
-        // Also stored in a field so the lock can hide it.
-        Guna.UI2.WinForms.Guna2Button btnChoArt = btnChoisirArticle = GunaTheme.MakeOutlineButton("📦 Choisir article", GunaTheme.Primary, GunaTheme.Primary, 160, 34, 8);
-        btnChoArt.Dock = DockStyle.Left;
-        btnChoArt.Click += (_, _) =>
+        // Kept in a field so the lock can hide it.
+        btnChoisirArticle = GunaTheme.MakeOutlineButton("📦 Choisir article", GunaTheme.Primary, GunaTheme.Primary, 160, 34, 8);
+        btnChoisirArticle.Dock = DockStyle.Left;
+        btnChoisirArticle.Click += (_, _) =>
         {
             // OuvrirSelecteurArticle does nothing without a current row, so an empty grid first
             // gets a row with the same defaults as the create-line button.
@@ -1220,8 +1219,8 @@ public class FormFacture : Form
             OuvrirSelecteurArticle();
         };
 
-        barBas.Controls.Add(btnChoArt);
-        barBas.Controls.Add(btnAjLigne);
+        barBas.Controls.Add(btnChoisirArticle);
+        barBas.Controls.Add(btnAjoutLigne);
 
         dgvPanel.Controls.Add(barBas);
         dgvPanel.Controls.Add(dgvLignes);
@@ -1323,8 +1322,8 @@ public class FormFacture : Form
         // 16 + 121 gives 137, which is larger than the 130-pixel observations area, so the minimum
         // height becomes 153.
         int neededH = 16 + ty;
-        int btnH = 130;
-        card.MinimumSize = new Size(0, Math.Max(btnH, neededH) + 16);
+        int hauteurObservations = 130;
+        card.MinimumSize = new Size(0, Math.Max(hauteurObservations, neededH) + 16);
         return card;
     }
 
@@ -1840,11 +1839,10 @@ public class FormFacture : Form
         {
             // The database layer creates the invoice and returns it; it then becomes the current
             // document and is shown for editing.
-            Facture newFact = _db.ConvertirDevisEnFacture(id);
-            _facture = newFact;
+            _facture = _db.ConvertirDevisEnFacture(id);
             LoadFacture();
             ShowSaisie();
-            MessageBox.Show($"Facture {newFact.Numero} créée avec succès depuis le devis !\n\nLes deux documents sont maintenant liés.",
+            MessageBox.Show($"Facture {_facture.Numero} créée avec succès depuis le devis !\n\nLes deux documents sont maintenant liés.",
                 "Conversion réussie", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception ex)
@@ -2142,9 +2140,9 @@ public class FormFacture : Form
                 Ordre = order++,
                 Designation = row.Cells["Designation"].Value?.ToString(),
                 Unite = row.Cells["Unite"].Value?.ToString() ?? "U",
-                Quantite = PD(row.Cells["Quantite"].Value),
-                PrixUnitaireHT = PD(row.Cells["PrixHT"].Value),
-                RemisePct = PD(row.Cells["Remise"].Value),
+                Quantite = ParseDec(row.Cells["Quantite"].Value),
+                PrixUnitaireHT = ParseDec(row.Cells["PrixHT"].Value),
+                RemisePct = ParseDec(row.Cells["Remise"].Value),
                 TauxTVA = ParseTaxeLabel(tvaLabel)
             });
         }
@@ -2279,7 +2277,7 @@ public class FormFacture : Form
 
     private void Recalc()
     {
-        decimal ht = 0, tva = 0, t = 0;
+        decimal ht = 0, tva = 0, timbre = 0;
         // The stamp exemption belongs to the client, so the selected client is read again from the
         // database on every recalculation. The document's own client is used when none is
         // selected.
@@ -2290,9 +2288,9 @@ public class FormFacture : Form
             // Lines without a designation add nothing, consistent with LireVersFacture, which does
             // not save them.
             if (string.IsNullOrWhiteSpace(row.Cells["Designation"].Value?.ToString())) continue;
-            decimal qte = PD(row.Cells["Quantite"].Value);
-            decimal pu = PD(row.Cells["PrixHT"].Value);
-            decimal rem = PD(row.Cells["Remise"].Value);
+            decimal qte = ParseDec(row.Cells["Quantite"].Value);
+            decimal pu = ParseDec(row.Cells["PrixHT"].Value);
+            decimal rem = ParseDec(row.Cells["Remise"].Value);
             decimal tx = ParseTaxeLabel(row.Cells["TVA"].Value?.ToString());
             // Line HT = quantity × unit price × (1 − discount / 100). For example, 3 × 200 with
             // 10% gives 540, and 19% VAT on it adds 102.60.
@@ -2309,7 +2307,7 @@ public class FormFacture : Form
         // to two decimals. HT 540 gives 5.40; HT 3 000 000 would give 30 000, which is capped at
         // 20 000.
         if (!exonere && especes)
-            t = Math.Min(Math.Round(ht * 1.0m / 100, 2), 20000m);
+            timbre = Math.Min(Math.Round(ht * Facture.TauxTimbre, 2), Facture.PlafondTimbre);
 
         // Hiding depends only on the payment mode. An exempt client paying cash still sees the
         // stamp row, at 0.
@@ -2330,10 +2328,10 @@ public class FormFacture : Form
 
         lblTotalHT.Text = ht.ToString("N2") + " DA";
         lblTotalTVA.Text = tva.ToString("N2") + " DA";
-        lblTimbre.Text = t.ToString("N2") + " DA";
+        lblTimbre.Text = timbre.ToString("N2") + " DA";
         // TTC is the sum of HT, VAT and stamp duty as computed here, not a value read back from
         // the database.
-        lblTotalTTC.Text = (ht + tva + t).ToString("N2") + " DA";
+        lblTotalTTC.Text = (ht + tva + timbre).ToString("N2") + " DA";
     }
 
     private void ActualiserNumero()
@@ -2398,9 +2396,9 @@ public class FormFacture : Form
         if (e.RowIndex < 0 || dgvLignes.Columns[e.ColumnIndex].Name == "TotalHT") return;
         _modifie = true;
         DataGridViewRow row = dgvLignes.Rows[e.RowIndex];
-        decimal qte = PD(row.Cells["Quantite"].Value);
-        decimal pu = PD(row.Cells["PrixHT"].Value);
-        decimal rem = PD(row.Cells["Remise"].Value);
+        decimal qte = ParseDec(row.Cells["Quantite"].Value);
+        decimal pu = ParseDec(row.Cells["PrixHT"].Value);
+        decimal rem = ParseDec(row.Cells["Remise"].Value);
         // Same line formula as Recalc, stored as text with two decimals in the read-only TotalHT
         // cell.
         decimal ht = qte * pu * (1 - rem / 100m);
@@ -2448,14 +2446,14 @@ public class FormFacture : Form
         if (string.IsNullOrWhiteSpace(row.Cells["Unite"].Value?.ToString()))
             row.Cells["Unite"].Value = found.Unite ?? "U";
 
-        // Written without group separators, which PD could not read back (2 500,00 gave 0).
-        if (PD(row.Cells["PrixHT"].Value) == 0)
+        // Written without group separators, which ParseDec could not read back (2 500,00 gave 0).
+        if (ParseDec(row.Cells["PrixHT"].Value) == 0)
             row.Cells["PrixHT"].Value = found.PrixUnitaireHT.ToString("0.00");
 
         row.Cells["TVA"].Value = TaxeLabelFromTaux(found.TauxTVA);
 
-        decimal qte = PD(row.Cells["Quantite"].Value);
-        decimal rem = PD(row.Cells["Remise"].Value);
+        decimal qte = ParseDec(row.Cells["Quantite"].Value);
+        decimal rem = ParseDec(row.Cells["Remise"].Value);
         // The row total is computed from the quantity, the discount and the article's own price.
         decimal ht = qte * found.PrixUnitaireHT * (1 - rem / 100m);
         row.Cells["TotalHT"].Value = ht.ToString("N2");
@@ -2515,10 +2513,10 @@ public class FormFacture : Form
             row.Cells["Unite"].Value = art.Unite ?? "U";
             row.Cells["PrixHT"].Value = art.PrixUnitaireHT.ToString("0.00");
             row.Cells["TVA"].Value = TaxeLabelFromTaux(art.TauxTVA);
-            if (PD(row.Cells["Quantite"].Value) == 0)
+            if (ParseDec(row.Cells["Quantite"].Value) == 0)
                 row.Cells["Quantite"].Value = "1";
-            decimal qte = PD(row.Cells["Quantite"].Value);
-            decimal ht = qte * art.PrixUnitaireHT * (1 - PD(row.Cells["Remise"].Value) / 100m);
+            decimal qte = ParseDec(row.Cells["Quantite"].Value);
+            decimal ht = qte * art.PrixUnitaireHT * (1 - ParseDec(row.Cells["Remise"].Value) / 100m);
             row.Cells["TotalHT"].Value = ht.ToString("N2");
             Recalc();
             dlg.Close();
@@ -2574,7 +2572,7 @@ public class FormFacture : Form
     /// culture parses the result. For example, "12,5" gives 12.5. Unreadable text such as "abc"
     /// also gives 0 and never throws.
     /// </summary>
-    private static decimal PD(object? v)
+    private static decimal ParseDec(object? v)
     {
         if (v == null) return 0m;
         if (!decimal.TryParse(v.ToString()!.Replace(",", "."), System.Globalization.NumberStyles.Any,

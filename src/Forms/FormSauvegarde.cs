@@ -101,7 +101,7 @@ namespace FacturationDZ.Forms
                 // Creates the folder first, so the shell can open a path that does not exist yet;
                 // an empty or invalid path throws and ends in the warning box below.
                 try { Directory.CreateDirectory(txtDossier.Text); OuvertureExterne.Ouvrir(txtDossier.Text); }
-                catch (Exception ex2) { MessageBox.Show("Impossible d'ouvrir ce dossier :\n" + ex2.Message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+                catch (Exception ex) { MessageBox.Show("Impossible d'ouvrir ce dossier :\n" + ex.Message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             };
 
             var lblMax = new Label { Text = "Nombre de sauvegardes à conserver (0 = illimité)", Font = GunaTheme.F9B, ForeColor = GunaTheme.Text, AutoSize = true, Dock = DockStyle.Top, Margin = new Padding(0, 0, 0, 6) };
@@ -168,7 +168,7 @@ namespace FacturationDZ.Forms
             txtDossier.Text = _backup.Dossier;
             // Clamps the stored count into 0..365 before assigning, because NumericUpDown.Value
             // throws outside its range: 500 becomes 365 and -3 becomes 0.
-            nudMax.Value = (decimal)Math.Min(nudMax.Maximum, Math.Max(nudMax.Minimum, _backup.MaxFichiers));
+            nudMax.Value = Math.Min(nudMax.Maximum, Math.Max(nudMax.Minimum, _backup.MaxFichiers));
             RafraichirStatut();
         }
 

@@ -108,11 +108,10 @@ namespace FacturationDZ.Forms
             // unticked shows only the current password plus a warning; off and ticked shows new
             // and confirm; off and unticked shows none of them.
             bool actif = chkActiver.Checked;
-            bool aProtegeAvant = _etaitActifAuDepart;
             // Le mot de passe actuel n'est demandé que si la protection était déjà active
             // (sinon, l'utilisateur n'a pas encore de mot de passe pour confirmer)
-            lblMdpActuel.Visible = aProtegeAvant;
-            txtMdpActuel.Visible = aProtegeAvant;
+            lblMdpActuel.Visible = _etaitActifAuDepart;
+            txtMdpActuel.Visible = _etaitActifAuDepart;
             lblNouveauMdp.Visible = actif;
             txtNouveauMdp.Visible = actif;
             lblConfirmerMdp.Visible = actif;
